@@ -1,0 +1,1 @@
+namespace PRINODOR.ExceptionManagement.Classes {internal class NamespaceDoc{}}

@@ -1,0 +1,1 @@
+namespace PRINODOR.ExceptionManagement {internal class NamespaceDoc{}}

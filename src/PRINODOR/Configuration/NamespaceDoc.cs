@@ -1,0 +1,1 @@
+namespace PRINODOR.Configuration  {internal class NamespaceDoc{}}

@@ -1,0 +1,12 @@
+namespace PRINODOR.ExceptionManagement.Processing
+{
+	/// <summary>
+	/// Lists the supported ADO.NET provider families.
+	/// </summary>
+	public enum DbProviderType
+	{
+		SqlClient,
+		OleDb,
+		Odbc
+	}
+}

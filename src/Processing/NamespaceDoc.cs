@@ -1,0 +1,1 @@
+namespace PRINODOR.ExceptionManagement.Processing { internal class NamespaceDoc{} }
