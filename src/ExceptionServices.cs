@@ -90,7 +90,7 @@ namespace PRINODOR.ExceptionManagement
                 StackInfo stackInfo = null;
                 // SoapException is matched by type name rather than by type. A client may wrap it
                 // first so that server-side validation can be recognised as such.
-                if (Settings.ClientSoapWrapMode != SoapWrapMode.Default && this.IsSoapException(exception))
+                if (Settings.ClientSoapWrapMode != SoapExceptionWrapMode.NoWrap && this.IsSoapException(exception))
                    exception = WebHelper.WrapSoapExceptionOnClient(exception, Settings.ClientSoapWrapMode); 
               
                 ValidationException ve = exception as ValidationException;
@@ -220,7 +220,7 @@ namespace PRINODOR.ExceptionManagement
             //Then from additional info collections
             foreach (string key in this.AdditionalInfo.Keys)
             {
-                object value = this.AdditionalInfo[key];
+                string value = this.AdditionalInfo[key];
                 toInfo[key] = value;
             }
         }
@@ -237,7 +237,7 @@ namespace PRINODOR.ExceptionManagement
             if (packages != null)
             {
                 foreach (VarPackage vinfoCollection in packages)
-                    if(vinfoCollection.PackageType == VarPackageType.Local || vinfoCollection.PackageType == VarPackageType.ToDispose)
+                    if(vinfoCollection.PackageType == VarPackageType.Locals || vinfoCollection.PackageType == VarPackageType.ToDispose)
                         all.AddPackage(vinfoCollection);              
             }
             this.Events.OnValidationCleanup(this, exception, all);

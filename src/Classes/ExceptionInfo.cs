@@ -386,4 +386,31 @@ namespace PRINODOR.ExceptionManagement.Classes {
             field.SetValue(excObject, value);
         }
     } // class ExceptionInfo
+
+	#region Enums
+
+	/// <summary>
+	/// Steps listed in the order processing runs.
+	/// </summary>
+	public enum ExceptionProcessingStep
+	{
+		ProcessingObjects,
+		BuildingReports,
+		PublishingReports,
+		CompletedProcessing
+	}
+
+	/// <summary>
+	/// This is a shorter list than the enum of the same name in the parent namespace.
+	/// </summary>
+	public enum ApplicationType
+	{
+		WindowsForms,
+		WebForms,
+		Console,
+		PlugIn,
+		NotSpecified
+	}
+
+	#endregion
 }

@@ -2,7 +2,6 @@ using System;
 using PRINODOR.ExceptionManagement;
 using PRINODOR.ExceptionManagement.Processing;
 using PRINODOR.ExceptionManagement.Classes;
-using PRINODOR.ExceptionManagement.Rendering;
 
 #pragma warning disable 1591
 

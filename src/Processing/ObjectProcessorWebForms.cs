@@ -8,7 +8,6 @@ using PRINODOR.ExceptionManagement.Classes;
 using System.Reflection;
 using System.ComponentModel;
 using System.Globalization;
-using PRINODOR.ExceptionManagement.Rendering;
 
 #pragma warning disable 1591
 

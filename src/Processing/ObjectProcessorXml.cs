@@ -7,7 +7,6 @@ using System.Xml.XPath;
 using System.Text;
 using System.IO;
 using System.ComponentModel;
-using PRINODOR.ExceptionManagement.Rendering;
 using System.Globalization;
 
 #pragma warning disable 1591
