@@ -27,7 +27,7 @@ namespace ExceptionManagementTests
 
 			string formatted = Ems.Format("Value {1}", 5);
 			Assert.StartsWith("(Invalid template) Value {1}", formatted);
-			Assert.Equal(1, Ems.FormattingErrors.Count);
+			Assert.Single(Ems.FormattingErrors);
 			FormatException error = Assert.Throws<FormatException>(() => Ems.ThrowFormattingErrors());
 			Assert.Contains("Template: 'Value {1}'", error.Message);
 		}

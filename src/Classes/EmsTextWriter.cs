@@ -257,8 +257,9 @@ namespace PRINODOR.ExceptionManagement.Classes {
 			// here we can safely assume single line, but it still might be too long
 			// see if we have to break it into lines; length should exceed at least by two
 			// ('x ') to even break it according to the cases of one leftover character which 
-			// might result in a dangling near-empty line, dangling word, etc.
-			if (AutoWrapWidth > 0 && text.Length > (AutoWrapWidth + 1)) {
+			// might result in a dangling near-empty line, dangling word, etc.; a single word
+			// cannot be broken and is written as it is
+			if (AutoWrapWidth > 0 && text.Length > (AutoWrapWidth + 1) && text.Trim().IndexOf(' ') > 0) {
 				// At width 250, a 251-character line is kept and a 252-character one is wrapped.
 				// WrapText already prefixes continuation lines with two spaces, so no indent level
 				// is added here.

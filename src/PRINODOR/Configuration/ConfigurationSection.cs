@@ -304,9 +304,9 @@ namespace PRINODOR.Configuration
 				if(i >= 0)
 				{
 					// Everything after the first comma is the assembly, e.g. "Ns.Cls, MyAsm" gives
-					// type "Ns.Cls" and assembly " MyAsm".
-					assemblyName = typeName.Substring(i+1);
-					typeName = typeName.Substring(0, i);
+					// type "Ns.Cls" and assembly "MyAsm".
+					assemblyName = typeName.Substring(i+1).Trim();
+					typeName = typeName.Substring(0, i).Trim();
 				}
 				else assemblyName = this.GetString(AttributeAssembly);
 				
