@@ -60,7 +60,7 @@ namespace PRINODOR.ExceptionManagement.Processing
 			// Map File Path to the Current Directory
 			if (HttpContext.Current != null)
 				filePath		= HttpContext.Current.Server.MapPath (filePath);
-			else if (filePath.IndexOf("\\") == -1)
+			else if (filePath.IndexOfAny(new char[] {'\\', '/'}) == -1)
 				filePath		= AppDomain.CurrentDomain.BaseDirectory + filePath;
 
 			StreamWriter writer	= OpenStreamWriter(filePath);
