@@ -37,10 +37,10 @@ namespace PRINODOR.ExceptionManagement
 		public static void ClearErrors(Control form, ErrorProvider provider)
 		{
 			// Clears the error recursively on every control in the tree, including the form
-			// itself.
+			// itself. A copy is walked, as SetError may add icon controls to the collection.
 			provider.SetError(form, "");
 
-			foreach (Control control in form.Controls)
+			foreach (Control control in new System.Collections.ArrayList(form.Controls))
 				ClearErrors(control, provider);
 		}
 
