@@ -236,7 +236,7 @@ namespace PRINODOR.ExceptionManagement
 
 		/// </summary>        
 		public static bool ValidateRow(bool condition, DataRow row, string messageOrResourceId, params object[] args)
-			=> Services.ValidateRow(condition, row, messageOrResourceId, new object[0]);
+			=> Services.ValidateRow(condition, row, messageOrResourceId, args);
 
 		/// <summary> Same as <c>ValidateControl(bool condition, string controlId, string messageOrResourceId, params object[] args)</C>
 		/// but determines which control to mark invalid as follows:

@@ -129,7 +129,8 @@ namespace PRINODOR.ExceptionManagement.Classes
 					case VarPackageType.Locals:     infos = Locals; break;
 					case VarPackageType.Parameters: infos = Parameters; break;
 					case VarPackageType.Properties: infos = Properties; break;
-					// Package types other than these three, such as ToDispose, are handled
+					case VarPackageType.Globals:    infos = ExceptionInfo.Globals; break;
+					// Other package types, such as ToDispose, are handled
 					// separately.
 					default: continue;
 				}

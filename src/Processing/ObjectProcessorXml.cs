@@ -125,10 +125,8 @@ namespace PRINODOR.ExceptionManagement.Processing
 			foreach(ObjectInfo nodeInfo in nodeInfos)
 			{
 				XmlNode node = nodeInfo.Value as XmlNode;
-				if(node.Prefix == null || node.Prefix.Length == 0)
-					nodeInfo.AddProperty("Name", node.Name);
-				else
-					nodeInfo.AddProperty("Name", node.Prefix + ":" + node.Name);
+				// XmlNode.Name already holds the prefix, as in "x:order".
+				nodeInfo.AddProperty("Name", node.Name);
 
 				nodeInfo.AddProperty("Path", GetNodePath(node));
 
