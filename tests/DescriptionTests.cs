@@ -1,0 +1,92 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Data;
+using System.IO;
+using System.Xml;
+using PRINODOR.ExceptionManagement;
+using PRINODOR.ExceptionManagement.Classes;
+using PRINODOR.ExceptionManagement.Processing;
+using Xunit;
+
+namespace ExceptionManagementTests
+{
+	public class DescriptionTests
+	{
+		public struct Point { public int X; public int Y; }
+
+		public class Shipment : IAutoProcess
+		{
+			public string Inspected, Finalized;
+			public void InspectSelf(ObjectInfo objectInfo) { objectInfo.AddProperty("Carrier", "Posten"); Inspected = "yes"; }
+			public void FinalizeSelf(ObjectInfo objectInfo) { Finalized = "yes"; }
+		}
+
+		static string Describe(params object[] values)
+		{
+			CapturePublisher publisher = TestHost.Start(() => InitHelper.InitializeNonSpecific(true));
+			try
+			{
+				throw new InvalidOperationException("Described");
+			}
+			catch (Exception ex)
+			{
+				Ems.HandleException(ex, HandleAction.Publish, Ems.AsLocals("a,b,c,d,e,f,g,h,i", values));
+			}
+			File.WriteAllText("/tmp/describe.txt", publisher.LastText);
+			return publisher.LastText;
+		}
+
+		[Fact]
+		public void BasicTypesAreDescribed()
+		{
+			ApplicationException outer = new ApplicationException("Import failed", new IOException("inner trouble"));
+			ValidationException parent = new ValidationException("Order invalid");
+			parent.ChildExceptions.Add(new ValidationException("Qty too big"));
+			NameValueCollection headers = new NameValueCollection { { "Accept", "text/xml" } };
+			MemoryStream stream = new MemoryStream();
+			string text = Describe(outer, parent, new[] { 4, 5 }, new List<string> { "pen" }, new Hashtable { { "key", "value" } },
+				headers, new Point { X = 1, Y = 2 }, typeof(Environment), stream);
+			Assert.Contains("Qty too big", text);
+			Assert.Contains("inner trouble", text);
+			Assert.Contains("Values = {4, 5}", text.Replace("\n", " "));
+			Assert.Contains("#0=\"pen\"", text);
+			Assert.Contains("key=\"value\"", text);
+			Assert.Contains("Accept=\"text/xml\"", text);
+			Assert.Contains("X=1; Y=2;", text);
+			Assert.Contains("Static Properties", text);
+			Assert.Contains("Attempt to call [Close] succeeded.", text);
+			Assert.False(stream.CanRead);
+		}
+
+		[Fact]
+		public void DataXmlAdoMembersAndSelfDescribingObjects()
+		{
+			DataTable table = new DataTable("Orders");
+			table.Columns.Add("Qty", typeof(int));
+			DataRow row = table.Rows.Add(500);
+			Ems.ValidateRow(false, row, "Qty {0} too big", 500);
+			Ems.ValidateColumn(false, row, "Qty", "Must be below {0}", 100);
+			Ems.BufferedExceptions.Clear();
+			XmlDocument document = new XmlDocument();
+			document.LoadXml("<x:orders xmlns:x='urn:o'><x:order id='1'/><x:order id='2'/></x:orders>");
+			XmlNode second = document.DocumentElement.ChildNodes[1];
+			string xmlText = "<orders><order id=\"1\"><item>pen</item></order><order id=\"2\"/></orders>";
+			System.Data.Odbc.OdbcCommand command = new System.Data.Odbc.OdbcCommand("SELECT 1");
+			Shipment shipment = new Shipment();
+
+			string text = Describe(table, second, xmlText, command, shipment);
+			Assert.Contains("RowError: Qty 500 too big", text);
+			Assert.Contains("Column [Qty] Error: Must be below 100", text);
+			Assert.Contains("Column Values: RowVersion=Current; Qty=500;", text);
+			Assert.Contains("Name=\"x:order\"", text);
+			Assert.Contains("Path=\"/x:orders/x:order[2]\"", text);
+			Assert.Contains("<x:order id=\"2\" xmlns:x=\"urn:o\" />", text);
+			Assert.Contains("  <order id=\"1\">", text);
+			Assert.Contains("CommandText=\"SELECT 1\"", text);
+			Assert.Contains("Carrier=\"Posten\"", text);
+			Assert.Equal("yes", shipment.Finalized);
+		}
+	}
+}
