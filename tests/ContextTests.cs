@@ -33,7 +33,6 @@ namespace ExceptionManagementTests
 			{
 				Ems.HandleException(ex, HandleAction.Publish);
 			}
-			File.WriteAllText("/tmp/last-report.txt", publisher.LastText);
 			return publisher.LastText;
 		}
 

@@ -34,7 +34,6 @@ namespace ExceptionManagementTests
 			{
 				Ems.HandleException(ex, HandleAction.Publish, Ems.AsLocals("a,b,c,d,e,f,g,h,i", values));
 			}
-			File.WriteAllText("/tmp/describe.txt", publisher.LastText);
 			return publisher.LastText;
 		}
 

@@ -1,4 +1,7 @@
 using System;
+using System.Collections;
+using System.Globalization;
+using System.Resources;
 using PRINODOR.ExceptionManagement;
 using Xunit;
 
@@ -30,6 +33,38 @@ namespace ExceptionManagementTests
 			Assert.Single(Ems.FormattingErrors);
 			FormatException error = Assert.Throws<FormatException>(() => Ems.ThrowFormattingErrors());
 			Assert.Contains("Template: 'Value {1}'", error.Message);
+		}
+
+		/// <summary>
+		/// An application's string resources, kept in a table.
+		/// </summary>
+		class Messages : ResourceManager
+		{
+			readonly Hashtable _strings = new Hashtable { { "QtyTooBig", "Quantity {0} is too big" } };
+			public override string BaseName { get { return "Orders.Messages"; } }
+			public override string GetString(string name) { return (string)_strings[name]; }
+			public override string GetString(string name, CultureInfo culture) { return GetString(name); }
+		}
+
+		[Fact]
+		public void MessagesComeFromTheResourceManager()
+		{
+			TestHost.Start(() => InitHelper.InitializeNonSpecific(true));
+			Ems.Settings.ResourceManager = new Messages();
+			try
+			{
+				Assert.Equal("Quantity 7 is too big", Assert.Throws<ValidationException>(() => Ems.Validate(false, "QtyTooBig", 7)).Message);
+				Assert.Equal("Plain text {0}", Ems.Format("Plain text {0}"));
+				FormatException missing = Assert.Throws<FormatException>(() => Ems.Format("NoSuchMessage"));
+				Assert.Contains("resource NoSuchMessage not found in Orders.Messages", missing.Message);
+				Ems.Settings.AllowFormatException = false;
+				Assert.Equal("(missing string) NoSuchMessage", Ems.Format("NoSuchMessage"));
+				Assert.Single(Ems.FormattingErrors);
+			}
+			finally
+			{
+				Ems.Settings.ResourceManager = null;
+			}
 		}
 	}
 }

@@ -24,6 +24,7 @@ namespace ExceptionManagementTests
 			Assert.Contains("SessionVariables: cart=\"3 apples\"", report);
 			Assert.Contains("txtCity (TextBox): Text=\"Oslo\"", report);
 			Assert.Contains("valCity (RequiredFieldValidator): ControlToValidate=\"txtCity\"; IsValid=True", report);
+			Assert.Contains("gridLines (DataGrid): SelectedItem=System.Web.UI.WebControls.DataGridItem;", report);
 			Assert.Contains("Order failed for Oslo", File.ReadAllText(Path.Combine(host.Folder, "errors.log")));
 
 			Assert.Equal("Page not found.", host.Get("Missing.aspx", "").Body);
