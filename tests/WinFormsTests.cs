@@ -56,28 +56,32 @@ namespace ExceptionManagementTests
 			Assert.Contains("Error on errors: Quantity is required", text);
 		}
 
+		/// <summary>
+		/// Publishes on a thread of its own, waits for the message box with the given title and
+		/// closes it, as the user would.
+		/// </summary>
+		static void PublishAndCloseMessageBox(Exception exception, string title)
+		{
+			Thread publishing = new Thread(() => Ems.HandleException(exception, HandleAction.Publish));
+			publishing.Start();
+			Ui.Close(Ui.WaitForForm(title));
+			Assert.True(publishing.Join(10000));
+		}
+
 		[Fact]
 		public void ReleaseBuildShowsTheUserMessage()
 		{
 			TestHost.Start(null);
 			InitHelper.InitializeForWindowsForms(false);
 			Ems.Settings.UserMessageCaption = "Orders failed";
-			Thread publishing = new Thread(() => Ems.HandleException(new InvalidOperationException("Disk full"), HandleAction.Publish));
-			publishing.Start();
-			Form box = Ui.WaitForForm("Orders failed");
-			Ui.Close(box);
-			Assert.True(publishing.Join(10000));
+			PublishAndCloseMessageBox(new InvalidOperationException("Disk full"), "Orders failed");
 		}
 
 		[Fact]
 		public void ValidationIsShownInAMessageBox()
 		{
 			TestHost.Start(() => InitHelper.InitializeForWindowsForms(true));
-			Thread publishing = new Thread(() => Ems.HandleException(new ValidationException("Name is required"), HandleAction.Publish));
-			publishing.Start();
-			Form box = Ui.WaitForForm("Validation Errors");
-			Ui.Close(box);
-			Assert.True(publishing.Join(10000));
+			PublishAndCloseMessageBox(new ValidationException("Name is required"), "Validation Errors");
 		}
 
 		[Fact]
