@@ -86,7 +86,9 @@ namespace ExceptionManagementTests
 			Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + folder);
 			try
 			{
-				Publish(new ReportPublisherEventLog("EMS_TEST_SOURCE"), "Event log failure");
+				TestHost.Start(null);
+				InitHelper.InitializeForWindowsService(false);
+				Ems.HandleException(new InvalidOperationException("Event log failure"), HandleAction.Publish);
 				EmsInternalError.Add("Internal trouble");
 			}
 			finally
@@ -97,7 +99,7 @@ namespace ExceptionManagementTests
 			foreach (string file in Directory.GetFiles(Path.Combine(folder, "Application"), "*", SearchOption.AllDirectories))
 				entries += File.ReadAllText(file);
 			Assert.Contains("Event log failure", entries);
-			Assert.Contains("EMS_TEST_SOURCE", entries);
+			Assert.Contains("EMS_APPLICATION_EXCEPTIONS", entries);
 			Assert.Contains("Internal trouble", entries);
 			Assert.Contains("EMS_INTERNAL_EXCEPTIONS", entries);
 			Directory.Delete(folder, true);
