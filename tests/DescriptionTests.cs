@@ -45,7 +45,7 @@ namespace ExceptionManagementTests
 			parent.ChildExceptions.Add(new ValidationException("Qty too big"));
 			NameValueCollection headers = new NameValueCollection { { "Accept", "text/xml" } };
 			MemoryStream stream = new MemoryStream();
-			string text = Describe(outer, parent, new[] { 4, 5 }, new List<string> { "pen" }, new Hashtable { { "key", "value" } },
+			string text = Describe(parent, outer, new[] { 4, 5 }, new List<string> { "pen" }, new Hashtable { { "key", "value" } },
 				headers, new Point { X = 1, Y = 2 }, typeof(Environment), stream);
 			Assert.Contains("Qty too big", text);
 			Assert.Contains("inner trouble", text);

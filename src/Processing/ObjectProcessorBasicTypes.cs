@@ -140,14 +140,12 @@ namespace PRINODOR.ExceptionManagement.Processing
 					ExceptionBase baseEx = one.Value as ExceptionBase;
 					if (baseEx != null)
 					{
-						// This can return early: the first ValidationException met ends handling
-						// of every exception after it in the collection, not just its own.
 						if (baseEx.HasChildExceptions) one.AddProperty("Child Exceptions", baseEx.ChildExceptions);
 						if (baseEx.HasAdditionalInfo) one.AddProperty("Additional information", baseEx.AdditionalInfo);
 						//
 						// If exception is ValidationException, exception handling ends here
 						//
-						if (one.Value is ValidationException) return;
+						if (one.Value is ValidationException) continue;
 					}
 					Exception e = one.Value as Exception;
 					if (e == null) continue;
