@@ -171,6 +171,11 @@ namespace ExceptionManagementTests
 				switched.SwitchName = "EmsTestSwitchOff";
 				Ems.Logs.Add(switched);
 				switched.Write("hidden by the switch");
+				Log switchedOn = new Log("Switched on");
+				switchedOn.SwitchName = "EmsTestSwitchOn";
+				switchedOn.Enabled = false;
+				Ems.Logs.Add(switchedOn);
+				switchedOn.Write("shown by the switch");
 				throw new InvalidOperationException("Shipping failed");
 			});
 			Assert.Contains("Order 7 started quickly", text);
@@ -183,6 +188,7 @@ namespace ExceptionManagementTests
 			Assert.DoesNotContain("Audit line 2", text);
 			Assert.Contains("Audit line 5", text);
 			Assert.DoesNotContain("hidden by the switch", text);
+			Assert.Contains("shown by the switch", text);
 		}
 	}
 }
