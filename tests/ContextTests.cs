@@ -22,26 +22,12 @@ namespace ExceptionManagementTests
 			public void Dispose() { Disposed = true; }
 		}
 
-		static string Publish(Action failing)
-		{
-			CapturePublisher publisher = TestHost.Start(() => InitHelper.InitializeNonSpecific(true));
-			try
-			{
-				failing();
-			}
-			catch (Exception ex)
-			{
-				Ems.HandleException(ex, HandleAction.Publish);
-			}
-			return publisher.LastText;
-		}
-
 		[Fact]
 		public void PackagesAndImplementerInfoAppearInTheReport()
 		{
 			Customer customer = new Customer();
 			Customer implementer = new Customer { Name = "Implementer Ltd" };
-			string text = Publish(() =>
+			string text = TestHost.PublishFailure(() =>
 			{
 				Ems.Settings.TypeMembers.Add(typeof(Customer), "Name");
 				try
@@ -93,7 +79,7 @@ namespace ExceptionManagementTests
 		public void LoopsShowTheCurrentItemAndIndex()
 		{
 			ArrayList orders = new ArrayList { "first", "second", "third" };
-			string text = Publish(() =>
+			string text = TestHost.PublishFailure(() =>
 			{
 				try
 				{
@@ -107,7 +93,7 @@ namespace ExceptionManagementTests
 			});
 			Assert.Contains("Loop Variable order (LoopEnumerator): [Current Index]=2; [Current Loop Variable]=\"second\";", text);
 
-			text = Publish(() =>
+			text = TestHost.PublishFailure(() =>
 			{
 				try
 				{
@@ -122,7 +108,7 @@ namespace ExceptionManagementTests
 			Assert.Contains("Loop index row (LoopIndexer): CurrentIndex=1; MemberAtIndex=\"second\";", text);
 			Assert.Contains("Range=\"2 .. 0\"; Direction=\"Decrement\";", text);
 
-			text = Publish(() =>
+			text = TestHost.PublishFailure(() =>
 			{
 				try
 				{
@@ -154,7 +140,7 @@ namespace ExceptionManagementTests
 		[Fact]
 		public void LogLinesAreWrittenIntoTheReport()
 		{
-			string text = Publish(() =>
+			string text = TestHost.PublishFailure(() =>
 			{
 				Ems.Log.Enabled = true;
 				Ems.Log.Write("Order {0} started", 7);

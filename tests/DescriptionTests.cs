@@ -25,16 +25,17 @@ namespace ExceptionManagementTests
 
 		static string Describe(params object[] values)
 		{
-			CapturePublisher publisher = TestHost.Start(() => InitHelper.InitializeNonSpecific(true));
-			try
+			return TestHost.PublishFailure(() =>
 			{
-				throw new InvalidOperationException("Described");
-			}
-			catch (Exception ex)
-			{
-				Ems.HandleException(ex, HandleAction.Publish, Ems.AsLocals("a,b,c,d,e,f,g,h,i", values));
-			}
-			return publisher.LastText;
+				try
+				{
+					throw new InvalidOperationException("Described");
+				}
+				catch (Exception ex)
+				{
+					throw Ems.HandleException(ex, Ems.AsLocals("a,b,c,d,e,f,g,h,i", values));
+				}
+			});
 		}
 
 		[Fact]

@@ -46,5 +46,23 @@ namespace ExceptionManagementTests
 			Ems.Settings.ReportPublishers.Add(publisher);
 			return publisher;
 		}
+
+		/// <summary>
+		/// Runs a failing piece of a debug application and publishes what escapes it, as the
+		/// application's top-level catch would; returns the Text report.
+		/// </summary>
+		public static string PublishFailure(Action failing)
+		{
+			CapturePublisher publisher = Start(() => InitHelper.InitializeNonSpecific(true));
+			try
+			{
+				failing();
+			}
+			catch (Exception ex)
+			{
+				Ems.HandleException(ex, HandleAction.Publish);
+			}
+			return publisher.LastText;
+		}
 	}
 }
