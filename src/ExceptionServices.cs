@@ -88,6 +88,7 @@ namespace PRINODOR.ExceptionManagement
             try
             {
                 StackInfo stackInfo = null;
+                ExceptionInfo info = null;
                 // SoapException is matched by type name rather than by type. A client may wrap it
                 // first so that server-side validation can be recognised as such.
                 if (Settings.ClientSoapWrapMode != SoapExceptionWrapMode.NoWrap && this.IsSoapException(exception))
@@ -107,7 +108,7 @@ namespace PRINODOR.ExceptionManagement
                 {
                     // A second call for the same exception higher up the call chain finds the
                     // existing ExceptionInfo and adds another frame instead of starting over.
-                    ExceptionInfo info = this.HandleFatalException(implementer, exception, packages);
+                    info = this.HandleFatalException(implementer, exception, packages);
                     stackInfo = info.InitialStackInfo;
                 }
 
@@ -125,6 +126,10 @@ namespace PRINODOR.ExceptionManagement
                 // Subscribers may turn a rethrow into another action, for example Publish or
                 // Buffer.
                 if (action == HandleAction.Rethrow) action = Events.OnThrowingException(exception, this);
+                // A buffered exception or a warning is not reported itself, so the buffered
+                // exceptions and warnings its info took go back for the next report.
+                if (info != null && (action == HandleAction.Buffer || action == HandleAction.AddWarning))
+                    info.ReturnRuntimeData(this);
                 switch (action)
                 {
                     case HandleAction.AddWarning:

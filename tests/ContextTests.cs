@@ -52,17 +52,29 @@ namespace ExceptionManagementTests
 		[Fact]
 		public void ActionsBufferWarnOrOnlyHandle()
 		{
-			TestHost.Start(() => InitHelper.InitializeNonSpecific(false));
-			Exception failure = new InvalidOperationException("Row skipped", new IOException("disk"));
+			CapturePublisher publisher = TestHost.Start(() => InitHelper.InitializeNonSpecific(true));
+			Exception failure = new InvalidOperationException("Shelf A3 empty");
 			Assert.Same(failure, Ems.HandleException(failure, HandleAction.Buffer));
 			Assert.Same(failure, Ems.BufferedExceptions[0]);
-			Ems.HandleException(failure, HandleAction.AddWarning);
+			Ems.HandleException(new InvalidOperationException("Row skipped", new IOException("disk")), HandleAction.AddWarning);
 			Assert.StartsWith("Row skipped (Details: disk) ; at ", Ems.Warnings[0]);
+			Ems.HandleException(new InvalidOperationException("Shelf B1 empty"), HandleAction.Buffer);
 			Assert.Same(failure, Ems.HandleException(failure, HandleAction.HandleOnly));
-			Assert.Single(Ems.BufferedExceptions);
+			Assert.Equal(2, Ems.BufferedExceptions.Count);
 			Assert.Single(Ems.Warnings);
+			try
+			{
+				Ems.ThrowBufferedExceptions("Stock check failed");
+			}
+			catch (Exception ex)
+			{
+				Assert.Equal(2, Assert.IsType<FatalException>(ex).ChildExceptions.Count);
+				Ems.HandleException(ex, HandleAction.Publish);
+			}
+			Assert.Contains("Shelf A3 empty", publisher.LastText);
+			Assert.Contains("Row skipped (Details: disk)", publisher.LastText);
 
-			CapturePublisher publisher = TestHost.Start(() => InitHelper.InitializeNonSpecific(false));
+			publisher = TestHost.Start(() => InitHelper.InitializeNonSpecific(false));
 			try
 			{
 				Ems.Cancel();

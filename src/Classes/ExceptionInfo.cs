@@ -193,6 +193,18 @@ namespace PRINODOR.ExceptionManagement.Classes {
 
 
         /// <summary>
+        /// Moves the BufferedExceptions and Warnings taken by CopyRuntimeData back to the creator.
+        /// </summary>
+        internal void ReturnRuntimeData(ExceptionServices creator) {
+            foreach (ObjectInfo buffered in BufferedExceptions)
+                creator.BufferedExceptions.Add((Exception)buffered.Value);
+            BufferedExceptions.Clear();
+            creator.Warnings.CopyFrom(Warnings);
+            Warnings.Clear();
+        }
+
+
+        /// <summary>
         /// For a static handler, the declaring type stands in for the implementer. The frame index
         /// is the count before adding, so indices run 0, 1, 2 and so on.
         /// </summary>
