@@ -134,6 +134,16 @@ namespace ExceptionManagementTests
 			});
 			Assert.Contains("CurrentIndex=3; Range=\"5 .. 1\"; Direction=\"Decrement\";", text);
 
+			CapturePublisher publisher = TestHost.Start(() => InitHelper.InitializeNonSpecific(true));
+			foreach (string fruit in Ems.Enumerate(new[] { "figs", "kiwis" }, "fruit"))
+				try { throw new InvalidOperationException("No price for " + fruit); }
+				catch (Exception ex) { Ems.HandleException(ex, HandleAction.Publish); }
+			Assert.Contains("Loop Variable fruit (LoopEnumerator): [Current Index]=2; [Current Loop Variable]=\"kiwis\";", publisher.LastText);
+			foreach (int i in Ems.MakeIndex(0, 1, "row"))
+				try { throw new InvalidOperationException("No price in row " + i); }
+				catch (Exception ex) { Ems.HandleException(ex, HandleAction.Publish); }
+			Assert.Contains("Loop index row (LoopIndexer): CurrentIndex=1;", publisher.LastText);
+
 			ArrayList seen = new ArrayList();
 			foreach (int i in Ems.MakeIndex(2, 4, "step", true)) seen.Add(i);
 			foreach (int i in Ems.MakeIndex(5, 3, "none", true)) seen.Add(i);

@@ -11,6 +11,7 @@ namespace PRINODOR.ExceptionManagement.Classes {
 
 		IEnumerator _sourceEnumerator;
 		ObjectReferenceCollection _localObjects;
+		ObjectReference _reference;
 
 		internal LoopEnumerator(ObjectReferenceCollection localObjects, IEnumerable enumerableObject, string loopVariableName) {
 			_localObjects = localObjects;
@@ -25,8 +26,8 @@ namespace PRINODOR.ExceptionManagement.Classes {
 			_loopVariable = null;
 			// The entry holds this enumerator only weakly, so it also goes away once the
 			// enumerator is collected, even if the loop never finishes.
-			ObjectReference objRef = new ObjectReference(name, this, ObjectFlags.IsLoopVariable);
-			_localObjects.Add(objRef);
+			_reference = new ObjectReference(name, this, ObjectFlags.IsLoopVariable);
+			_localObjects.Add(_reference);
 		}
 
 		internal LoopEnumerator(ObjectReferenceCollection localObjects, IEnumerable enumerableObject) : this(localObjects, enumerableObject, "") {
@@ -59,6 +60,8 @@ namespace PRINODOR.ExceptionManagement.Classes {
 			if (ret) {
 				// count off variables
 				_currentIndex++;
+				// A handled exception clears the local objects, so the entry is put back.
+				if (_localObjects.FindObject(this) == null) _localObjects.Add(_reference);
 			} else {
 				// remove variables from the collections
 				_localObjects.RemoveValues(this);

@@ -14,6 +14,7 @@ namespace PRINODOR.ExceptionManagement.Classes {
 		int _fromIndex;
 		int _untilIndex;
 		ObjectReferenceCollection _localObjects;
+		ObjectReference _reference;
 
 		internal LoopIndexer(ObjectReferenceCollection localObjects, ICollection collection, string indexName, bool incremental) {
 			_localObjects = localObjects;
@@ -34,8 +35,8 @@ namespace PRINODOR.ExceptionManagement.Classes {
 			}
 			// add object reference
 			string name = ("Loop index " + indexName).Trim();
-			ObjectReference objRef = new ObjectReference(name, this, ObjectFlags.IsLoopVariable);
-			_localObjects.Add(objRef);
+			_reference = new ObjectReference(name, this, ObjectFlags.IsLoopVariable);
+			_localObjects.Add(_reference);
 			//	reset the index
 			ResetInternal();
 		}
@@ -51,8 +52,8 @@ namespace PRINODOR.ExceptionManagement.Classes {
 			_untilIndex = until;
 			// add object reference
 			string name = ("Loop index " + indexName).Trim();
-			ObjectReference objRef = new ObjectReference(name, this, ObjectFlags.IsLoopVariable);
-			_localObjects.Add(objRef);
+			_reference = new ObjectReference(name, this, ObjectFlags.IsLoopVariable);
+			_localObjects.Add(_reference);
 			//	reset the index
 			ResetInternal();
 		}
@@ -85,6 +86,9 @@ namespace PRINODOR.ExceptionManagement.Classes {
 			if (!result) {
 				// remove variables from the collections
 				_localObjects.RemoveValues(this);
+			} else if (_localObjects.FindObject(this) == null) {
+				// A handled exception clears the local objects, so the entry is put back.
+				_localObjects.Add(_reference);
 			}
 			return result;
 		}
