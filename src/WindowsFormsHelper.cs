@@ -65,9 +65,9 @@ namespace PRINODOR.ExceptionManagement
 			if (destControl != null)
 			{
 				provider.SetError(destControl, exception.Message);
-				// Focus returns true on success, and true would keep setFocus set; the result is
-				// only false, which stops focusing the next control, when focusing failed.
-				if (setFocus && destControl.CanFocus) setFocus = destControl.Focus();
+				// Focus returns true on success, which clears setFocus, so no later control takes
+				// the focus.
+				if (setFocus && destControl.CanFocus) setFocus = !destControl.Focus();
 				exception.Published = true;
 				return true;
 			}

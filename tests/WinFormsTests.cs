@@ -106,6 +106,18 @@ namespace ExceptionManagementTests
 
 			WindowsFormsHelper.ClearErrors(form, form.errors);
 			Assert.Equal("", form.errors.GetError(form.txtQuantity));
+
+			OrderForm shown = new OrderForm();
+			ValidationException both = new ValidationException("Order is invalid");
+			both.ChildExceptions.Add(new ValidationException("Too many") { ControlId = "txtQuantity" });
+			both.ChildExceptions.Add(new ValidationException("Customer unknown") { ControlId = "txtCustomer" });
+			Control focused = null;
+			Ui.Run(shown, () => focused = (Control)shown.Invoke((Func<Control>)(() =>
+			{
+				WindowsFormsHelper.DistributeErrors(both, shown, shown.errors, MatchMode.Name, true);
+				return shown.ActiveControl;
+			})));
+			Assert.Same(shown.txtQuantity, focused);
 		}
 
 		[Fact]
