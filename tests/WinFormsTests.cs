@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using System.Windows.Forms;
 using PRINODOR.ExceptionManagement;
+using PRINODOR.ExceptionManagement.Classes;
 using PRINODOR.ExceptionManagement.Processing;
 using Xunit;
 
@@ -125,11 +126,17 @@ namespace ExceptionManagementTests
 		{
 			TestHost.Start(null);
 			InitHelper.InitializeForPlugIn(true);
-			Ems.HandleException(new InvalidOperationException("Plug-in failed"), HandleAction.Publish);
-			Form window = Ui.WaitForForm("EMS Exception Report");
-			string text = (string)window.Invoke((Func<string>)(() => window.Controls["txtExcReport"].Text));
-			Ui.Close(window);
-			Assert.StartsWith("Plug-in failed", text);
+			// Each run makes a new window, on a new thread of its own.
+			for (int run = 1; run <= 3; run++)
+			{
+				Ems.HandleException(new InvalidOperationException("Plug-in failed " + run), HandleAction.Publish);
+				Form window = Ui.WaitForForm("EMS Exception Report");
+				string text = (string)window.Invoke((Func<string>)(() => window.Controls["txtExcReport"].Text));
+				Ui.Close(window);
+				Assert.StartsWith("Plug-in failed " + run, text);
+				while (ReportPublisherWinForm.Form != null) Thread.Sleep(50);
+			}
+			Assert.Empty(EmsInternalError.Errors);
 		}
 	}
 }

@@ -81,11 +81,10 @@ namespace PRINODOR.ExceptionManagement.Processing
 					{
 						// no running message loop. create a new thread for one
 						_form = null;
-						// The wait spins until the pool thread has made the form's window, so that
-						// InvokeRequired below is true; if the form constructor fails, the loop
-						// never ends.
+						// The wait spins until the pool thread assigns the form; if the form
+						// constructor fails, the loop never ends.
 						ThreadPool.QueueUserWorkItem(new WaitCallback(CreateFormInThreadPool));
-						while (_form == null || !_form.IsHandleCreated) Thread.Sleep(50); // wait for form to be initialized by the new thread.
+						while (_form == null) Thread.Sleep(50); // wait for form to be initialized by the new thread.
 					}
 				}
 
@@ -106,7 +105,11 @@ namespace PRINODOR.ExceptionManagement.Processing
 		{
 			try
 			{
-				_form = new ReportForm();
+				ReportForm form = new ReportForm();
+				// The window is made on this thread before the form is handed over, so that
+				// InvokeRequired is true for the waiting caller.
+				IntPtr handle = form.Handle;
+				_form = form;
 				ApplicationContext c = new ApplicationContext(_form);
 				// This call blocks the pool thread until the form closes.
 				Application.Run(c);
