@@ -157,10 +157,10 @@ namespace PRINODOR.ExceptionManagement {
 					return GetPropertySafe(remainder, propertyName.Substring(periodIndex+1));
 				} else {
 					Type type = instance.GetType();
-					PropertyInfo property = type.GetProperty(propertyName, DefaultBindingFlags);
 					// Walks base types explicitly because GetProperty does not return private
-					// members declared on a base class.
-					if (property == null) property = FindProperty(type, propertyName);
+					// members declared on a base class, and throws when a property hides a base
+					// one with new (OdbcCommand.Connection).
+					PropertyInfo property = FindProperty(type, propertyName);
 					if (property == null) return null;
 					object propertyValue = property.GetValue(instance, null);
 					return propertyValue;
@@ -169,7 +169,7 @@ namespace PRINODOR.ExceptionManagement {
 		}
 		internal static PropertyInfo FindProperty(Type type, string propertyName) {
 			for (Type test = type; test != null; test = test.BaseType) {
-				PropertyInfo property = test.GetProperty(propertyName, DefaultBindingFlags);
+				PropertyInfo property = test.GetProperty(propertyName, DefaultBindingFlags | BindingFlags.DeclaredOnly);
 				if (property != null) return property;
 			}
 			return null;

@@ -55,6 +55,7 @@ namespace ExceptionManagementTests
 			Assert.Contains("key=\"value\"", text);
 			Assert.Contains("Accept=\"text/xml\"", text);
 			Assert.Contains("X=1; Y=2;", text);
+			Assert.Contains("14:30:00}; k=01:30:00; l=0f8fad5b-d9cb-469f-a165-70867728950e;", text);
 			Assert.Contains("Static Properties", text);
 			Assert.Contains("Attempt to call [Close] succeeded.", text);
 			Assert.False(stream.CanRead);
@@ -73,7 +74,8 @@ namespace ExceptionManagementTests
 			document.LoadXml("<x:orders xmlns:x='urn:o'><x:order id='1'/><x:order id='2'/></x:orders>");
 			XmlNode second = document.DocumentElement.ChildNodes[1];
 			string xmlText = "<orders><order id=\"1\"><item>pen</item></order><order id=\"2\"/></orders>";
-			System.Data.Odbc.OdbcCommand command = new System.Data.Odbc.OdbcCommand("SELECT 1");
+			System.Data.Odbc.OdbcCommand command = new System.Data.Odbc.OdbcCommand("SELECT 1", new System.Data.Odbc.OdbcConnection("DSN=orders"));
+			command.Parameters.AddWithValue("qty", 5);
 			Shipment shipment = new Shipment();
 
 			string text = Describe(table, second, xmlText, command, shipment);
