@@ -33,7 +33,7 @@ namespace ExceptionManagementTests
 				}
 				catch (Exception ex)
 				{
-					throw Ems.HandleException(ex, Ems.AsLocals("a,b,c,d,e,f,g,h,i", values));
+					throw Ems.HandleException(ex, Ems.AsLocals("a,b,c,d,e,f,g,h,i,j,k,l", values));
 				}
 			});
 		}
@@ -47,7 +47,8 @@ namespace ExceptionManagementTests
 			NameValueCollection headers = new NameValueCollection { { "Accept", "text/xml" } };
 			MemoryStream stream = new MemoryStream();
 			string text = Describe(parent, outer, new[] { 4, 5 }, new List<string> { "pen" }, new Hashtable { { "key", "value" } },
-				headers, new Point { X = 1, Y = 2 }, typeof(Environment), stream);
+				headers, new Point { X = 1, Y = 2 }, typeof(Environment), stream,
+				new DateTime(2026, 3, 1, 14, 30, 0), TimeSpan.FromMinutes(90), new Guid("0f8fad5b-d9cb-469f-a165-70867728950e"));
 			Assert.Contains("Qty too big", text);
 			Assert.Contains("inner trouble", text);
 			Assert.Contains("Values = {4, 5}", text.Replace("\n", " "));
@@ -87,6 +88,8 @@ namespace ExceptionManagementTests
 			Assert.Contains("<x:order id=\"2\" xmlns:x=\"urn:o\" />", text);
 			Assert.Contains("  <order id=\"1\">", text);
 			Assert.Contains("CommandText=\"SELECT 1\"", text);
+			Assert.Contains("Connection (OdbcConnection): State=Closed; ConnectionString=\"DSN=orders\";", text);
+			Assert.Contains("ParameterName=\"qty\"", text);
 			Assert.Contains("Carrier=\"Posten\"", text);
 			Assert.Equal("yes", shipment.Finalized);
 		}

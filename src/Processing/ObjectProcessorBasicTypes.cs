@@ -558,9 +558,10 @@ namespace PRINODOR.ExceptionManagement.Processing
 				{
 					stage = info.Name;
 					Type tp = info.ValueTypeObject;
-					// decimal is a non-primitive value type but is excluded so it is shown as a
-					// plain value and not broken into its internal fields.
-					if (tp != null) if (tp.IsValueType && !tp.IsPrimitive && tp != typeof(decimal)) structs.Add(info);
+					// The framework's own value types (decimal, DateTime, TimeSpan, Guid) are
+					// excluded so they are shown as plain values and not broken into their
+					// internal fields.
+					if (tp != null) if (tp.IsValueType && !tp.IsPrimitive && tp.Assembly != typeof(decimal).Assembly) structs.Add(info);
 				}
 
 			}
