@@ -762,6 +762,9 @@ namespace PRINODOR.ExceptionManagement
             {
                 foreach (ObjectInfo info in objects)
                 {
+                    // An object described in an earlier run, here or before it was serialized,
+                    // keeps the members it has.
+                    if (info.FlagSet(ObjectFlags.DoneProcessing)) continue;
                     CustomStringCollection members = this.Settings.TypeMembers.GetMembersForType(info.ValueTypeObject);
                     if (members == null) continue;
                     foreach (String memberName in members)

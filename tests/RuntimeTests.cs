@@ -122,6 +122,20 @@ namespace ExceptionManagementTests
 			Ems.ProcessAndPublishException(received, true);
 			Assert.Contains("Parameters: orderId=41;", publisher.LastText);
 
+			// Published on the server before it crosses, then again on the client.
+			try
+			{
+				Remote(43);
+			}
+			catch (Exception ex)
+			{
+				Ems.ProcessAndPublishException(ex, true);
+				received = RoundTrip(ex);
+			}
+			Ems.ProcessAndPublishException(received, true);
+			Assert.Contains("Exception (InvalidOperationException): Message=\"Remote failure\";", publisher.LastText);
+			Assert.DoesNotContain("Message=null", publisher.LastText);
+
 			ValidationException invalid = new ValidationException("Address invalid", null, null, null) { ControlId = "txtZip", Published = true };
 			invalid.ChildExceptions.Add(new ValidationException("Zip missing"));
 			invalid.AdditionalInfo["Country"] = "NO";
