@@ -21,6 +21,8 @@ namespace ExceptionManagementTests
 			string report = System.Net.WebUtility.HtmlDecode(host.Get("Report.aspx", "").Body);
 			Assert.StartsWith("Order failed for Oslo", report);
 			Assert.Contains("RawUrl=\"/Order.aspx?fail=1&city=Oslo\"", report);
+			Assert.Contains("ClrVersion=", report);
+			Assert.DoesNotContain(" =null;", report);
 			Assert.Contains("SessionVariables: cart=\"3 apples\"", report);
 			Assert.Contains("txtCity (TextBox): Text=\"Oslo\"", report);
 			Assert.Contains("valCity (RequiredFieldValidator): ControlToValidate=\"txtCity\"; IsValid=True", report);

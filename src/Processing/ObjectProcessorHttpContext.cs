@@ -24,7 +24,7 @@ namespace PRINODOR.ExceptionManagement.Processing
 			members.Add(typeof(System.Web.HttpContext), "Handler,Request,Response,Application,Session,Cache,Server.ScriptTimeout,Timestamp,User.Identity,ClientCertificate,SkipAuthorization");
 			members.Add(typeof(System.Web.HttpRequest), "RawUrl,PathInfo,PhysicalPath,HttpMethod,TotalBytes,IsSecureConnection,IsAuthenticated,UrlReferrer,UserHostAddress,UserHostName,UserLanguages,Cookies,Browser");
 			members.Add(typeof(System.Web.HttpResponse), "Buffer,BufferOutput,Cookies,CacheControl,ContentEncoding,ContentType,Cookies,Expires,IsClientConnected,RedirectLocation,Status,StatusCode,StatusDescription,SuppressContent");
-			members.Add(typeof(System.Web.HttpBrowserCapabilities), "Type,Version,Platform,Win32,Crawler,AOL,Beta,Cookies,Frames,JavaScript,JavaApplets,VBScript,ActiveXControls,Tables,ClrVersion,");
+			members.Add(typeof(System.Web.HttpBrowserCapabilities), "Type,Version,Platform,Win32,Crawler,AOL,Beta,Cookies,Frames,JavaScript,JavaApplets,VBScript,ActiveXControls,Tables,ClrVersion");
 			members.Add(typeof(System.Web.HttpClientCertificate), "Certificate,Cookie,Flags,IsPresent,ValidFrom,ValidUntil,Issuer,IsValid,KeySize,SecretKeySize,SerialNumber,ServerIssuer,ServerSubject,Subject");
 			members.Add(typeof(System.Web.SessionState.HttpSessionState), "SessionID,IsCookieless,IsNewSession,IsReadOnly,IsSynchronized,Mode,CodePage,Count,Timeout,StaticObjects");
 			members.Add(typeof(System.Web.HttpApplicationState), "StaticObjects");
