@@ -223,10 +223,11 @@ namespace PRINODOR.ExceptionManagement {
 		/// </summary>
 		public static void CommitClose(IDbTransaction transaction) {
 			try {
+				// Connection is read before the commit, which clears it; a null transaction throws
+				// here, before anything is committed, and is passed to HandleException.
+				IDbConnection connection = transaction.Connection;
 				CommitRollbackInternal(Locals, transaction, true);
-				// Connection is read after the commit; a null transaction throws here and is
-				// passed to HandleException.
-				CloseInternal(Locals, transaction.Connection);
+				CloseInternal(Locals, connection);
 			}
 			catch (Exception ex) {
 				Ems.HandleException(ex, Ems.AsParams(transaction));

@@ -35,6 +35,22 @@ namespace ExceptionManagementTests
 			Assert.Null(DbHelper.FindTransaction(connection));
 			Assert.Equal(1, Count(item));
 
+			// Two connections, each with its own transaction: only the given one is committed
+			// and closed. A null transaction commits nothing.
+			string first = "first-" + Guid.NewGuid(), other = "other-" + Guid.NewGuid();
+			OdbcConnection otherConnection = new OdbcConnection(Database.ConnectionString);
+			IDbTransaction firstTransaction = DbHelper.BeginTransaction(connection);
+			Insert(connection, first);
+			DbHelper.BeginTransaction(otherConnection);
+			Insert(otherConnection, other);
+			DbHelper.CommitClose(firstTransaction);
+			Assert.Equal(ConnectionState.Closed, connection.State);
+			Assert.Equal(ConnectionState.Open, otherConnection.State);
+			Assert.Equal(1, Count(first));
+			Assert.Throws<NullReferenceException>(() => DbHelper.CommitClose((IDbTransaction)null));
+			otherConnection.Close();
+			Assert.Equal(0, Count(other));
+
 			string second = "commitall-" + Guid.NewGuid();
 			DbHelper.Open(connection);
 			DbHelper.BeginTransaction(connection);
