@@ -14,13 +14,14 @@ namespace ExceptionManagementTests
 			get { return Environment.GetEnvironmentVariable("EMS_TEST_ODBC") ?? ConfigurationManager.AppSettings["OdbcConnection"]; }
 		}
 
-		public static object Scalar(string sql)
+		public static object Scalar(string sql, object value)
 		{
 			using (OdbcConnection connection = new OdbcConnection(ConnectionString))
 			{
 				connection.Open();
 				OdbcCommand command = connection.CreateCommand();
 				command.CommandText = sql;
+				command.Parameters.AddWithValue("value", value);
 				return command.ExecuteScalar();
 			}
 		}

@@ -11,12 +11,14 @@ namespace ExceptionManagementTests
 	{
 		static int Count(string item)
 		{
-			return Convert.ToInt32(Database.Scalar("SELECT COUNT(*) FROM tblExceptionLog WHERE ErrorReport = '" + item + "'"));
+			return Convert.ToInt32(Database.Scalar("SELECT COUNT(*) FROM tblExceptionLog WHERE ErrorReport = ?", item));
 		}
 
 		static void Insert(OdbcConnection connection, string item)
 		{
-			DbHelper.Create(connection, "INSERT INTO tblExceptionLog (DateCreated, AppID, ErrorReport) VALUES (now(), 0, '" + item + "')").ExecuteNonQuery();
+			OdbcCommand command = (OdbcCommand)DbHelper.Create(connection, "INSERT INTO tblExceptionLog (DateCreated, AppID, ErrorReport) VALUES (now(), 0, ?)");
+			command.Parameters.AddWithValue("item", item);
+			command.ExecuteNonQuery();
 		}
 
 		[Fact]

@@ -123,7 +123,7 @@ namespace ExceptionManagementTests
 			string connectionString = Database.ConnectionString;
 			int appId = new Random().Next(1000, 1000000);
 			Publish(new ReportPublisherDatabase(connectionString, DbProviderType.Odbc, "s", appId), "Database failure");
-			Assert.Contains("Database failure", (string)Database.Scalar("SELECT ErrorReport FROM tblExceptionLog WHERE AppID = " + appId));
+			Assert.Contains("Database failure", (string)Database.Scalar("SELECT ErrorReport FROM tblExceptionLog WHERE AppID = ?", appId));
 		}
 
 		[Fact]
