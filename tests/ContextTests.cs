@@ -37,7 +37,7 @@ namespace ExceptionManagementTests
 				catch (Exception ex)
 				{
 					throw Ems.HandleException(implementer, ex, Ems.AsGlobals("CustomerType", typeof(Customer)),
-						Ems.AsProperties("customer", customer), Ems.ToDispose(customer), Ems.AsInfo("buyer", customer), Ems.AsInfo("Order", 17));
+						Ems.AsProperties("customer", customer), Ems.ToDispose(customer), Ems.AsInfo("buyer", customer), Ems.AsInfo("Order", 17), Ems.AsLocals(null, 42));
 				}
 			});
 			Assert.Contains("Instances=3", text);
@@ -45,6 +45,7 @@ namespace ExceptionManagementTests
 			Assert.Contains("buyer.Customer=\"ACME\"", text);
 			Assert.Contains("Customer=[\"Implementer Ltd\"]", text);
 			Assert.Contains("Order=17", text);
+			Assert.Contains("Var0=42;", text);
 			Assert.Contains("Attempt to call IDisposable.Dispose() succeeded.", text);
 			Assert.True(customer.Disposed);
 		}

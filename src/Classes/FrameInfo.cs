@@ -144,7 +144,7 @@ namespace PRINODOR.ExceptionManagement.Classes
 					(package.Names == null || package.Names.Length == 0))
 					names = GetParameterNames();
 				else
-					names = package.Names.Split(',');
+					names = package.Names == null ? null : package.Names.Split(',');
 
 				// Missing or short name lists fall back to positional names, e.g. the third
 				// unnamed value becomes "Var2".
