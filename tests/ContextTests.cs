@@ -198,6 +198,10 @@ namespace ExceptionManagementTests
 			Assert.Contains("Audit line 5", text);
 			Assert.DoesNotContain("hidden by the switch", text);
 			Assert.Contains("shown by the switch", text);
+
+			Log batch = new Log("Batch");
+			new Log("Batch step", batch);
+			batch.Close();
 		}
 	}
 }

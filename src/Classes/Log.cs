@@ -39,7 +39,8 @@ namespace PRINODOR.ExceptionManagement.Classes
 			Clear();
 			if(HasChildLogs)
 			{
-				foreach(Log log in _childLogs)
+				// A copy is walked, as each child removes itself from the collection.
+				foreach(Log log in new ArrayList(_childLogs))
 					log.Close();
 			}
 			_childLogs = null;
