@@ -19,7 +19,12 @@ namespace ExceptionManagementTests
 		public class Shipment : IAutoProcess
 		{
 			public string Inspected, Finalized;
-			public void InspectSelf(ObjectInfo objectInfo) { objectInfo.AddProperty("Carrier", "Posten"); Inspected = "yes"; }
+			public void InspectSelf(ObjectInfo objectInfo)
+			{
+				objectInfo.AddProperty("Insurer", null);
+				objectInfo.AddProperty("Carrier", "Posten");
+				Inspected = objectInfo.Properties.SelectObjects(typeof(string))[0].Name;
+			}
 			public void FinalizeSelf(ObjectInfo objectInfo) { Finalized = "yes"; }
 		}
 
@@ -91,6 +96,7 @@ namespace ExceptionManagementTests
 			Assert.Contains("Connection (OdbcConnection): State=Closed; ConnectionString=\"DSN=orders\";", text);
 			Assert.Contains("ParameterName=\"qty\"", text);
 			Assert.Contains("Carrier=\"Posten\"", text);
+			Assert.Equal("Carrier", shipment.Inspected);
 			Assert.Equal("yes", shipment.Finalized);
 		}
 	}

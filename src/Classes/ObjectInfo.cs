@@ -399,7 +399,8 @@ namespace PRINODOR.ExceptionManagement.Classes
 				return infos;
 			foreach(ObjectInfo info in this)
 			{
-				if(info.FlagSet(ObjectFlags.DoneProcessing))
+				// A null value has no type to select by.
+				if(info.FlagSet(ObjectFlags.DoneProcessing) || info.ValueTypeObject == null)
 					continue;
 				foreach(Type type in types)
 				{
