@@ -144,6 +144,10 @@ namespace ExceptionManagementTests
 			Assert.True(copy.Published);
 			Assert.Equal("Zip missing", copy.ChildExceptions[0].Message);
 			Assert.Equal("NO", copy.AdditionalInfo["Country"]);
+
+			Ems.Locals.Add("order", invalid);
+			Assert.Equal("order", RoundTrip(Ems.Locals)[0].Name);
+			Ems.Locals.Clear();
 		}
 
 		[Fact]

@@ -5,6 +5,7 @@ namespace PRINODOR.ExceptionManagement.Classes {
 	/// <summary>
 	/// Holds an object for future references.
 	/// </summary>
+	[Serializable]
 	public class ObjectReference {
 		// object reference and stuff
 
