@@ -262,7 +262,7 @@ namespace PRINODOR.ExceptionManagement.Classes
 
 		internal bool FlagSet(ObjectFlags flag)
 		{
-			return 0 != (_flags & flag);
+			return 0 != (Flags & flag);
 		}
 
 		internal void SetFlag(ObjectFlags flag)
