@@ -335,17 +335,22 @@ namespace PRINODOR.ExceptionManagement {
 		/// <summary>
 		/// A null transaction commits or rolls back every registered transaction, latest registered
 		/// first. Each is removed only after Commit or Rollback returns, so a failing one stays
-		/// registered and the loop stops there.
+		/// registered and the loop stops there. A given transaction that was not begun through
+		/// BeginTransaction is not registered, and is committed or rolled back all the same.
 		/// </summary>
 		internal static void CommitRollbackInternal(ObjectReferenceCollection objects, IDbTransaction transaction, bool commit) {
-			bool all = (transaction == null);
+			bool all = (transaction == null), found = false;
 			for (int ix = objects.Count - 1; ix >= 0; ix--) {
 				IDbTransaction testTransaction = objects[ix].Value  as  IDbTransaction;
 				if (testTransaction == null) continue;
 				if (all  ||  (testTransaction == transaction)) {
 					if (commit) testTransaction.Commit(); else testTransaction.Rollback();
 					objects.RemoveAt(ix);
+					found = true;
 				}
+			}
+			if (!all  &&  !found) {
+				if (commit) transaction.Commit(); else transaction.Rollback();
 			}
 		}
 		/// <summary>

@@ -60,6 +60,17 @@ namespace ExceptionManagementTests
 			DbHelper.CommitCloseAll();
 			Assert.Equal(ConnectionState.Closed, connection.State);
 			Assert.Equal(1, Count(second));
+
+			// A transaction begun on the connection itself, not through DbHelper.
+			string direct = "direct-" + Guid.NewGuid();
+			connection.Open();
+			OdbcTransaction begun = connection.BeginTransaction();
+			OdbcCommand command = new OdbcCommand("INSERT INTO tblExceptionLog (DateCreated, AppID, ErrorReport) VALUES (now(), 0, ?)", connection, begun);
+			command.Parameters.AddWithValue("item", direct);
+			command.ExecuteNonQuery();
+			DbHelper.Commit(begun);
+			connection.Close();
+			Assert.Equal(1, Count(direct));
 		}
 
 		[Fact]
