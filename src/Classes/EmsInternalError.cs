@@ -70,14 +70,17 @@ namespace PRINODOR.ExceptionManagement.Classes {
 
 		internal static bool AppendTo(ExceptionInfo exceptionInfo) {
 			// With no errors pending, the report is left unchanged. After appending, the errors
-			// are cleared, so each one reaches a report only once.
-			if (Errors.Count == 0) return false;
-			string text = exceptionInfo.Reports["Text"] ;
-			if (text == null) text = "";
-			text += Environment.NewLine + "EMS Internal Error(s) - - - - - - - - - - - - - - - - - - - - - - - - - - - - - - - - - - - " + Environment.NewLine + Errors.ToString();
-			exceptionInfo.Reports["Text"] = text;
-			Errors.Clear();
-			return true;
+			// are cleared, so each one reaches a report only once. PostError's lock keeps an error
+			// from being added between the reading and the clearing.
+			lock (typeof(EmsInternalError)) {
+				if (Errors.Count == 0) return false;
+				string text = exceptionInfo.Reports["Text"] ;
+				if (text == null) text = "";
+				text += Environment.NewLine + "EMS Internal Error(s) - - - - - - - - - - - - - - - - - - - - - - - - - - - - - - - - - - - " + Environment.NewLine + Errors.ToString();
+				exceptionInfo.Reports["Text"] = text;
+				Errors.Clear();
+				return true;
+			}
 		}
 
 	}
