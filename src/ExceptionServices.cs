@@ -242,7 +242,7 @@ namespace PRINODOR.ExceptionManagement
             if (packages != null)
             {
                 foreach (VarPackage vinfoCollection in packages)
-                    if(vinfoCollection.PackageType == VarPackageType.Locals || vinfoCollection.PackageType == VarPackageType.ToDispose)
+                    if(vinfoCollection != null && (vinfoCollection.PackageType == VarPackageType.Locals || vinfoCollection.PackageType == VarPackageType.ToDispose))
                         all.AddPackage(vinfoCollection);              
             }
             this.Events.OnValidationCleanup(this, exception, all);

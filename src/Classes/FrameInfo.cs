@@ -124,6 +124,8 @@ namespace PRINODOR.ExceptionManagement.Classes
 			foreach(VarPackage package in packages)
 			{
 				ObjectInfoCollection infos = null;
+				if(package == null)
+					continue;
 				switch(package.PackageType)
 				{
 					case VarPackageType.Locals:     infos = Locals; break;
@@ -168,7 +170,7 @@ namespace PRINODOR.ExceptionManagement.Classes
 		{
 			foreach(VarPackage package in packages)
 			{
-				if(package.PackageType != VarPackageType.ToDispose)
+				if(package == null || package.PackageType != VarPackageType.ToDispose)
 					continue;
 
 				object[] vars = package.GetVariables();
