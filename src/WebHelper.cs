@@ -467,9 +467,7 @@ namespace PRINODOR.ExceptionManagement
 					return false;
 
 				case MatchMode.Name:
-					// The criteria side is lowered with the current culture while the ID uses the
-					// invariant culture, so the two can differ under cultures such as Turkish.
-					return control.ID.ToLower(CultureInfo.InvariantCulture) == criteria.ToLower();
+					return control.ID.ToLower(CultureInfo.InvariantCulture) == criteria.ToLower(CultureInfo.InvariantCulture);
 
 				case MatchMode.BaseName:
 					// BaseName allows up to 3 extra leading characters, so "txtCity" matches

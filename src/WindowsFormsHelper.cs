@@ -85,7 +85,7 @@ namespace PRINODOR.ExceptionManagement
 
 			// The criteria is trimmed and lowered once at the top level; recursive calls lower it
 			// again, which has no further effect.
-			criteria = criteria.Trim().ToLower();
+			criteria = criteria.Trim().ToLower(CultureInfo.InvariantCulture);
 
 			// Perform search top down, so containers will get focus
 
