@@ -166,13 +166,14 @@ namespace PRINODOR.ExceptionManagement {
 		}
 		/// <summary>
 		/// The stream is unregistered before it is flushed and closed, so a failing Flush or Close
-		/// still leaves it out of the cleanup list; the error is reported, not thrown.
+		/// still leaves it out of the cleanup list; it is closed even when Flush fails, and the
+		/// error is reported, not thrown.
 		/// </summary>
 		public static void Close(Stream stream) {
 			try {
 				Locals.RemoveValues(stream);
-				stream.Flush();
-				stream.Close();
+				try { stream.Flush(); }
+				finally { stream.Close(); }
 			} catch (Exception e) {
 				Ems.HandleException(e, Ems.AsParams(stream));
 			}
@@ -215,9 +216,10 @@ namespace PRINODOR.ExceptionManagement {
 		public static void Close(XmlTextWriter writer) {
 			try {
 				Locals.RemoveValues(writer);
-				// Flush first so buffered XML reaches the file before the writer is closed.
-				writer.Flush();
-				writer.Close();
+				// Flush first so buffered XML reaches the file before the writer is closed, which
+				// it is even when Flush fails.
+				try { writer.Flush(); }
+				finally { writer.Close(); }
 			} catch (Exception e) {
 				Ems.HandleException(e, Ems.AsParams(writer));
 			}
@@ -241,8 +243,9 @@ namespace PRINODOR.ExceptionManagement {
 		}
 		/// <summary>
 		/// Closes every registered object that is still listed at cleanup time. Writers are flushed
-		/// before closing; readers are just closed. Errors are swallowed so one bad handle does not
-		/// stop the rest, and types not listed here are left alone.
+		/// before closing, and closed even when that fails; readers are just closed. Errors are
+		/// swallowed so one bad handle does not stop the rest, and types not listed here are left
+		/// alone.
 		/// </summary>
 		private static void Ems_ValidationCleanup(object sender, ValidationCleanupEventArgs e) {
 			foreach (ObjectReference objectReference in e.ObjectReferences) {
@@ -251,13 +254,13 @@ namespace PRINODOR.ExceptionManagement {
 					// Ignore null Items
 				} else if (obj is Stream) {
 					try {
-						((Stream)obj).Flush();
-						((Stream)obj).Close();
+						try { ((Stream)obj).Flush(); }
+						finally { ((Stream)obj).Close(); }
 					} catch {}
 				} else if (obj is TextWriter) {
 					try {
-						((TextWriter)obj).Flush();
-						((TextWriter)obj).Close();
+						try { ((TextWriter)obj).Flush(); }
+						finally { ((TextWriter)obj).Close(); }
 					} catch {}
 				} else if (obj is TextReader) {
 					try {
@@ -265,12 +268,21 @@ namespace PRINODOR.ExceptionManagement {
 					} catch {}
 				} else if (obj is BinaryWriter) {
 					try {
-						((BinaryWriter)obj).Flush();
-						((BinaryWriter)obj).Close();
+						try { ((BinaryWriter)obj).Flush(); }
+						finally { ((BinaryWriter)obj).Close(); }
 					} catch {}
 				} else if (obj is BinaryReader) {
 					try {
 						((BinaryReader)obj).Close();
+					} catch {}
+				} else if (obj is XmlTextWriter) {
+					try {
+						try { ((XmlTextWriter)obj).Flush(); }
+						finally { ((XmlTextWriter)obj).Close(); }
+					} catch {}
+				} else if (obj is XmlTextReader) {
+					try {
+						((XmlTextReader)obj).Close();
 					} catch {}
 				}
 			}
