@@ -265,9 +265,7 @@ namespace PRINODOR.ExceptionManagement
 
 			foreach (ConfigurationSection ss in subsections)
 			{
-				// The cast to IObjectProcessor happens here, so a wrong type is skipped silently
-				// and the "does not support" message below is never logged.
-				obj = SafeCreateObjectFromSection(ss) as IObjectProcessor;
+				obj = SafeCreateObjectFromSection(ss);
 				if (obj == null) continue;
 
 				proc = obj as IObjectProcessor;
