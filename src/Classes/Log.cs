@@ -497,8 +497,8 @@ namespace PRINODOR.ExceptionManagement.Classes
                 lines.Add(prefix + "EMS Registered Logs");
             foreach (Log log in this)
             {
-                // Empty logs are left out of the report, whatever includeEmptyLogs says.
-                if (log.LineCount == 0)
+                // Empty logs are left out of the report unless includeEmptyLogs is set.
+                if (log.LineCount == 0 && !includeEmptyLogs)
                     continue;
                 ICollection logLines = log.GetLines(indent + 2, true);
                 foreach (string line in logLines)
