@@ -334,7 +334,7 @@ namespace PRINODOR.ExceptionManagement
 
 		/// <summary>
 		/// Lazily created without locking, so two threads racing on first access can each build an
-		/// instance, and one of them is discarded.
+		/// instance; the one stored first is kept and the other is discarded before it is used.
 		/// </summary>
 		private static ExceptionServices _defaultServicesInstance = null;
 
@@ -357,7 +357,7 @@ namespace PRINODOR.ExceptionManagement
 			get
 			{
 				if (_defaultServicesInstance == null)
-					_defaultServicesInstance = new ExceptionServices(Settings, Events);
+					Interlocked.CompareExchange(ref _defaultServicesInstance, new ExceptionServices(Settings, Events), null);
 
 				return _defaultServicesInstance;
 			}
@@ -484,10 +484,10 @@ namespace PRINODOR.ExceptionManagement
 		public static ExceptionHandlingSettings Settings
 		{
 			// Lazy creation without locking; concurrent first access may create more than one
-			// settings object.
+			// settings object, but only the first one stored is kept and returned.
 			get
 			{
-				if (_settings == null) _settings = new ExceptionHandlingSettings();
+				if (_settings == null) Interlocked.CompareExchange(ref _settings, new ExceptionHandlingSettings(), null);
 
 				return _settings;
 			}
@@ -500,11 +500,11 @@ namespace PRINODOR.ExceptionManagement
 		/// </summary>        
 		public static ExceptionEvents Events
 		{
-			// Lazy creation without locking, same as Settings; handlers attached to an instance
-			// that loses the race are lost.
+			// Lazy creation without locking, same as Settings, so every caller attaches its
+			// handlers to the one instance stored first.
 			get
 			{
-				if (_events == null) _events = new ExceptionEvents();
+				if (_events == null) Interlocked.CompareExchange(ref _events, new ExceptionEvents(), null);
 
 				return _events;
 			}
