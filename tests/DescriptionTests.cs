@@ -28,6 +28,8 @@ namespace ExceptionManagementTests
 			public void FinalizeSelf(ObjectInfo objectInfo) { Finalized = "yes"; }
 		}
 
+		static IEnumerable<string> Inks() { yield return "ink"; }
+
 		static string Describe(params object[] values)
 		{
 			return TestHost.PublishFailure(() =>
@@ -38,7 +40,7 @@ namespace ExceptionManagementTests
 				}
 				catch (Exception ex)
 				{
-					throw Ems.HandleException(ex, Ems.AsLocals("a,b,c,d,e,f,g,h,i,j,k,l", values));
+					throw Ems.HandleException(ex, Ems.AsLocals("a,b,c,d,e,f,g,h,i,j,k,l,m", values));
 				}
 			});
 		}
@@ -53,11 +55,12 @@ namespace ExceptionManagementTests
 			MemoryStream stream = new MemoryStream();
 			string text = Describe(parent, outer, new[] { 4, 5 }, new List<string> { "pen" }, new Hashtable { { "key", "value" } },
 				headers, new Point { X = 1, Y = 2 }, typeof(Environment), stream,
-				new DateTime(2026, 3, 1, 14, 30, 0), TimeSpan.FromMinutes(90), new Guid("0f8fad5b-d9cb-469f-a165-70867728950e"));
+				new DateTime(2026, 3, 1, 14, 30, 0), TimeSpan.FromMinutes(90), new Guid("0f8fad5b-d9cb-469f-a165-70867728950e"), Inks());
 			Assert.Contains("Qty too big", text);
 			Assert.Contains("inner trouble", text);
 			Assert.Contains("Values = {4, 5}", text.Replace("\n", " "));
 			Assert.Contains("#0=\"pen\"", text);
+			Assert.Contains("#0=\"ink\"", text);
 			Assert.Contains("key=\"value\"", text);
 			Assert.Contains("Accept=\"text/xml\"", text);
 			Assert.Contains("X=1; Y=2;", text);

@@ -426,9 +426,9 @@ namespace PRINODOR.ExceptionManagement.Processing
 
 				IEnumerator enumerator = inum.GetEnumerator();
 				int i = -1;
-				// Reset is called before MoveNext; an enumerator that does not support Reset
-				// throws here and nothing is recorded.
-				enumerator.Reset();
+				// Reset is called before MoveNext; an enumerator that does not support Reset, such
+				// as an iterator method's, starts where GetEnumerator put it.
+				try { enumerator.Reset(); } catch (NotSupportedException) { }
 				
 				while (enumerator.MoveNext())
 				{
