@@ -86,8 +86,10 @@ namespace ExceptionManagementTests
 			System.Data.Odbc.OdbcCommand command = new System.Data.Odbc.OdbcCommand("SELECT 1", new System.Data.Odbc.OdbcConnection("DSN=orders"));
 			command.Parameters.AddWithValue("qty", 5);
 			Shipment shipment = new Shipment();
+			XmlTextReader malformed = new XmlTextReader(new StringReader("<a><b></a>"));
+			malformed.Read();
 
-			string text = Describe(table, second, xmlText, command, shipment);
+			string text = Describe(malformed, table, second, xmlText, command, shipment);
 			Assert.Contains("RowError: Qty 500 too big", text);
 			Assert.Contains("Column [Qty] Error: Must be below 100", text);
 			Assert.Contains("Column Values: RowVersion=Current; Qty=500;", text);

@@ -58,8 +58,9 @@ namespace PRINODOR.ExceptionManagement.Processing
 			{
 				XmlReader xr = xrInfo.Value as XmlReader;
 				// ReadOuterXml advances the reader, so after this the reader is past the current
-				// node.
-				xrInfo.AddProperty("XML", xr.ReadOuterXml());
+				// node. A reader on malformed content throws, which ends only its own entry.
+				try { xrInfo.AddProperty("XML", xr.ReadOuterXml()); }
+				catch (Exception e) { EmsInternalError.Add(e, "object=" + xrInfo.Name); }
 			}
 
 			ObjectInfoCollection nodes = newObjects.SelectObjects(typeof(System.Xml.IHasXmlNode));
