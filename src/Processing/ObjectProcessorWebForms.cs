@@ -62,8 +62,8 @@ namespace PRINODOR.ExceptionManagement.Processing
 					{
 						System.Web.UI.WebControls.DataGrid grid = gridInfo.Value as System.Web.UI.WebControls.DataGrid;
 						// SelectedIndex is -1 when no row is selected, so only a real selection is
-						// read from Items.
-						if(grid.SelectedIndex >= 0)
+						// read from Items; an index kept from before a rebind may be past the rows.
+						if(grid.SelectedIndex >= 0 && grid.SelectedIndex < grid.Items.Count)
 						{
 							System.Web.UI.WebControls.DataGridItem gridItem = grid.Items[grid.SelectedIndex] as System.Web.UI.WebControls.DataGridItem;
 							gridInfo.AddProperty("SelectedItem", gridItem);
