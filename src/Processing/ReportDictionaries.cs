@@ -63,8 +63,8 @@ namespace PRINODOR.ExceptionManagement.Processing
 		public void Add(IObjectProcessor processor)
 		{
 			List.Add(processor);
-			// The processor registers its member lists as soon as it is added, so one added
-			// through Insert never registers them.
+			// The processor registers its member lists as soon as it is added, here or through
+			// Insert.
 			processor.AddTypeMembers(_typeMembers);
 		}
 
@@ -100,6 +100,7 @@ namespace PRINODOR.ExceptionManagement.Processing
 		public void Insert(int index, IObjectProcessor processor)
 		{
 			List.Insert(index, processor);
+			processor.AddTypeMembers(_typeMembers);
 		}
 
 		public int IndexOf(IObjectProcessor processor)
