@@ -127,8 +127,14 @@ namespace PRINODOR.ExceptionManagement.Processing
 			cmd.CommandType		= CommandType.Text;
 			cmd.CommandText		= sql;
 			conn.Open();
-			cmd.ExecuteNonQuery();
-			conn.Close();
+			try
+			{
+				cmd.ExecuteNonQuery();
+			}
+			finally
+			{
+				conn.Close();
+			}
 		}
 		#endregion
 
