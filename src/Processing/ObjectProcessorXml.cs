@@ -108,8 +108,10 @@ namespace PRINODOR.ExceptionManagement.Processing
 					if(text == null)
 						continue;
 
+					// A text that InspectObjects formatted starts with a line break and is not
+					// formatted again.
 					if(IsLikelyXml(text))
-						infoText.ValueString = FormatXml(text);
+						infoText.ValueString = text.StartsWith(Environment.NewLine) ? text : FormatXml(text);
 				}
 			}
 			catch(Exception e)
