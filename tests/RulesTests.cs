@@ -57,7 +57,10 @@ namespace ExceptionManagementTests
 			members.Add("Price;Currency", typeof(IPriced));
 			members.Add(typeof(IDisposable), "Disposed,Price");
 			Assert.Equal(new[] { "Sku" }, members.GetMembersForType(typeof(Book)).GetStrings());
-			Assert.Equal(new[] { "Price", "Currency", "Disposed" }, members.GetMembersForType(typeof(Voucher)).GetStrings());
+			// Mono lists a type's interfaces in no fixed order, so the merged members are sorted.
+			string[] voucherMembers = members.GetMembersForType(typeof(Voucher)).GetStrings();
+			Array.Sort(voucherMembers);
+			Assert.Equal(new[] { "Currency", "Disposed", "Price" }, voucherMembers);
 			Assert.Empty(members.GetMembersForType(typeof(string)));
 		}
 	}
