@@ -427,8 +427,8 @@ namespace PRINODOR.ExceptionManagement.Processing
 				IEnumerator enumerator = inum.GetEnumerator();
 				int i = -1;
 				// Reset is called before MoveNext; an enumerator that does not support Reset, such
-				// as an iterator method's, starts where GetEnumerator put it.
-				try { enumerator.Reset(); } catch (NotSupportedException) { }
+				// as an iterator method's or a query's, starts where GetEnumerator put it.
+				try { enumerator.Reset(); } catch (Exception) { }
 				
 				while (enumerator.MoveNext())
 				{
