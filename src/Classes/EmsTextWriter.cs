@@ -270,7 +270,7 @@ namespace PRINODOR.ExceptionManagement.Classes {
 			}
 		}
 
-		// checks to see if text needs to be passed to .Write(StringCollection), or to be concatenated into one line from a collectionInfo
+		// checks to see if text needs to be passed to .Write(StringCollection), or to be concatenated into one line from a collection
 		internal static bool IsMultiLine(string text) {
 			return (text.IndexOf(CHAR_LF) > -1) || (text.IndexOf(CHAR_CR) > -1);
 		}

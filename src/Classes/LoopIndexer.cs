@@ -109,17 +109,17 @@ namespace PRINODOR.ExceptionManagement.Classes {
 			objectInfo.Properties.Clear();
 			objectInfo.ValueString = "";
 			objectInfo.AddProperty("CurrentIndex", _currentIndex);
-			// if there's a source collectionInfo, show the member at current index
+			// if there's a source collection, show the member at current index
 			if (_sourceCollection != null) {
 				IList list = _sourceCollection as IList;
 				if (list != null) {
-					// can't guarantee index value fits in the new collectionInfo and will throw an execution
+					// can't guarantee index value fits in the new collection and will throw an execution
 					object member = null;
 					// Before the first MoveNext or after the range ends, the index lies outside
 					// the list. The exception is swallowed and the member is reported as null.
 					// Only IList sources get a MemberAtIndex.
 					try {
-						// peek a collectionInfo member without needing to enumerate collectionInfo
+						// peek a collection member without needing to enumerate collection
 						member = list[_currentIndex];
 					} catch {
 					}

@@ -24,7 +24,7 @@ namespace PRINODOR.ExceptionManagement.Classes {
 		/// <summary>
 		/// Creates an instance of an ObjectReference class using a name and 
 		/// a value for the object, as well as a <see cref="ObjectFlags">flags</see>
-		/// to control how this object is going to be treated during exceptionStruct publishing.
+		/// to control how this object is going to be treated during exception publishing.
 		/// </summary>
 		public ObjectReference(string name, object value, ObjectFlags flags) {
 			_name = name;

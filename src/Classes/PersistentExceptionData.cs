@@ -5,7 +5,7 @@ using System.Collections;
 namespace PRINODOR.ExceptionManagement.Classes {
 
 	/// <summary>
-	/// exceptionStruct container of the persistent global exceptionStruct logs
+	/// exception container of the persistent global exception logs
 	/// </summary>
 	[Serializable()]
 	internal class PersistentExceptionData {
@@ -64,7 +64,7 @@ namespace PRINODOR.ExceptionManagement.Classes {
 
 
 		/// <summary>
-		/// collection of name/value pairs for any additional output passed by an exceptionStruct subscriber
+		/// collection of name/value pairs for any additional output passed by an exception subscriber
 		/// </summary>
 		internal AdditionalInfoDictionary AdditionalInfo {
 			get {
@@ -72,7 +72,7 @@ namespace PRINODOR.ExceptionManagement.Classes {
 			}
 		}
 
-		// checks all collectionInfo members aggregated here for data and returns a boolean indicating if
+		// checks all collection members aggregated here for data and returns a boolean indicating if
 		// PersistentExceptionData container has any information
 		internal bool IsEmpty {
 			get {
@@ -87,7 +87,7 @@ namespace PRINODOR.ExceptionManagement.Classes {
 			}
 		}
 
-		// returns true if the collectionInfo has no members; sometimes the collectionInfo
+		// returns true if the collection has no members; sometimes the collection
 		// can be set to null, in which case the method returns true as well
 		private static bool IsNullOrEmpty(ICollection collection) {
 			return collection == null || collection.Count == 0;
