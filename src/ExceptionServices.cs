@@ -237,13 +237,13 @@ namespace PRINODOR.ExceptionManagement
         private void DoValidationCleanup(ValidationException exception, VarPackage[] packages)
         {
             ObjectReferenceCollection all = new ObjectReferenceCollection();
-            foreach (ObjectReference vinfo in this.Locals)
-                all.Add(vinfo);
+            foreach (ObjectReference reference in this.Locals)
+                all.Add(reference);
             if (packages != null)
             {
-                foreach (VarPackage vinfoCollection in packages)
-                    if(vinfoCollection != null && (vinfoCollection.PackageType == VarPackageType.Locals || vinfoCollection.PackageType == VarPackageType.ToDispose))
-                        all.AddPackage(vinfoCollection);              
+                foreach (VarPackage package in packages)
+                    if(package != null && (package.PackageType == VarPackageType.Locals || package.PackageType == VarPackageType.ToDispose))
+                        all.AddPackage(package);              
             }
             this.Events.OnValidationCleanup(this, exception, all);
             this.Locals.Clear(); //clear collection of local objects.

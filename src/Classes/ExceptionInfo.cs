@@ -288,7 +288,7 @@ namespace PRINODOR.ExceptionManagement.Classes {
 
         //---------------------------------------------------------
         // internals
-        internal void AddToTextReport_(string message) {
+        internal void AddToTextReport(string message) {
             string text = Reports["Text"];
             text += Environment.NewLine + message;
             Reports["Text"] = text;

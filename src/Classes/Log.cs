@@ -508,9 +508,9 @@ namespace PRINODOR.ExceptionManagement.Classes
         }
 		#endregion
 
-		#region HAsInformation
+		#region HasInformation
 
-		internal bool HAsInformation()
+		internal bool HasInformation()
 		{
 			foreach(Log log in this)
 				if(log.LineCount > 0)

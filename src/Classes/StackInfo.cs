@@ -16,7 +16,7 @@ namespace PRINODOR.ExceptionManagement.Classes
 	{
 		private const string STR_AT = "at ";
 		private const string STR_SERVER_STACK_TRACE = "Server stack trace: ";
-		private const string STR_EMS_UJ_FRAME = "at PRINODOR.ExceptionManagement.";
+		private const string STR_EMS_FRAME = "at PRINODOR.ExceptionManagement.";
 		private const string STR_EMS_HANDLE_EXC_1 = "PRINODOR.ExceptionManagement.Ems.HandleException";
 		private const string STR_EMS_HANDLE_EXC_2 = "PRINODOR.ExceptionManagement.ExceptionServices.HandleException";
 
@@ -80,9 +80,9 @@ namespace PRINODOR.ExceptionManagement.Classes
 				// if there was only one caller above us then we cant rethrow.
 				return Frames.Count > 1;
 			}
-			catch(Exception exception2)
+			catch(Exception ex)
 			{
-				EmsInternalError.Add(exception2);
+				EmsInternalError.Add(ex);
 				return false;
 			}
 		}
@@ -263,7 +263,7 @@ namespace PRINODOR.ExceptionManagement.Classes
 
 		internal static bool IsEmsFrame(string frame)
 		{
-			return frame.StartsWith(STR_EMS_UJ_FRAME);
+			return frame.StartsWith(STR_EMS_FRAME);
 		}
 		#endregion
 

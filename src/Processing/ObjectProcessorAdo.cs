@@ -60,12 +60,12 @@ namespace PRINODOR.ExceptionManagement.Processing
 				if (!PublishConnectionStrings)
 					return;
 
-				foreach (ObjectInfo oResult in newObjects.SelectObjects(typeof(IDbConnection)))
+				foreach (ObjectInfo connData in newObjects.SelectObjects(typeof(IDbConnection)))
 				{
-					IDbConnection conn = oResult.Value as IDbConnection;
+					IDbConnection conn = connData.Value as IDbConnection;
 					// A null entry would throw here, and the catch then skips the rest of the
 					// connections.
-					oResult.AddProperty("ConnectionString", conn.ConnectionString);
+					connData.AddProperty("ConnectionString", conn.ConnectionString);
 				}
 			}
 			catch (Exception ex)

@@ -154,8 +154,8 @@ namespace PRINODOR.ExceptionManagement.Processing
 				return false;
 
 			if(ctrl.HasControls())
-				foreach(Control ctrl2 in ctrl.Controls)
-					if(ControlMustBeProcessed(ctrl2))
+				foreach(Control child in ctrl.Controls)
+					if(ControlMustBeProcessed(child))
 						return true;
 			if(ctrl is LiteralControl)
 				return false;

@@ -188,8 +188,8 @@ namespace PRINODOR.ExceptionManagement.Processing
 		public static string FormatXml(string xml)
 		{
 			string text = xml;
-			int ident = 0;
-			int newIdent = 0;
+			int indent = 0;
+			int newIndent = 0;
 			bool wrapped = false;
 			bool oldWrapped = false;
 			bool closingNode = false;
@@ -201,25 +201,25 @@ namespace PRINODOR.ExceptionManagement.Processing
 				// the trim makes empty for text that starts with a tag.
 				for(int i = 1; i < parts.Length; i++)
 				{
-					ident = newIdent;
+					indent = newIndent;
 					oldWrapped = wrapped;
 					wrapped = false;
 					closingNode = false;
 
-					string part2 = parts[i];
-					if(part2.StartsWith("/"))
+					string part = parts[i];
+					if(part.StartsWith("/"))
 					{
-						ident--;
+						indent--;
 						// Extra closing tags are clamped at level 0 instead of going negative.
-						if(ident < 0)
-							ident = 0;
-						newIdent = ident;
+						if(indent < 0)
+							indent = 0;
+						newIndent = indent;
 						closingNode = true;
 					}
-					else if(part2.IndexOf("/>") < 0)
+					else if(part.IndexOf("/>") < 0)
 					{
 						wrapped = true;
-						newIdent = ident + 1;
+						newIndent = indent + 1;
 					}
 					// A closing tag right after an opening tag stays on that tag's line, as in
 					// "<b>x</b>".
@@ -228,7 +228,7 @@ namespace PRINODOR.ExceptionManagement.Processing
 						parts[i] = "<" + parts[i];
 					else
 					{
-						string spaces = new string(' ', ident * 2);
+						string spaces = new string(' ', indent * 2);
 						parts[i] = (i == 1 ? "" : Environment.NewLine) + spaces + "<" + parts[i];
 					}
 				}

@@ -201,7 +201,7 @@ namespace PRINODOR.ExceptionManagement.Processing
 			}
 
 			// Write Logs ...
-			if (exceptionInfo.Logs.HAsInformation())
+			if (exceptionInfo.Logs.HasInformation())
 				_writer.Write(exceptionInfo.Logs.GetLines(0, true, false), false);
 
 			// Write Warnings...

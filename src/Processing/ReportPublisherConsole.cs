@@ -48,13 +48,13 @@ namespace PRINODOR.ExceptionManagement.Processing
 			// show only the "UserMessage" entry.
 			if( DebugBuild )
 			{
-				string tmpString	= " ==============================================================",
+				string separator	= " ==============================================================",
 					   reportData	= reports[ReportFormat];
 
 				if (reportData == null || reportData.Length==0)
 					reportData	= "(EMS: exception report not found.)";
 
-				reportText 			= tmpString + Environment.NewLine + reportData + Environment.NewLine + Environment.NewLine + tmpString;
+				reportText 			= separator + Environment.NewLine + reportData + Environment.NewLine + Environment.NewLine + separator;
 			}
 			else
 				reportText			= reports["UserMessage"];

@@ -52,10 +52,10 @@ namespace PRINODOR.ExceptionManagement.Processing
                 else
                     {
                     // custom
-                    IReportPublisher ihp
+                    IReportPublisher publisher
                         = HttpContext.Current.Handler as IReportPublisher;
                     // If the page is not a publisher either, nothing is shown.
-                    if (ihp != null) ihp.PublishReports(reports);
+                    if (publisher != null) publisher.PublishReports(reports);
                     }
                 }
             catch (Exception Ex)
