@@ -59,11 +59,10 @@ namespace PRINODOR.ExceptionManagement
 		private SoapExceptionWrapMode _clientSoapWrapMode = SoapExceptionWrapMode.NoWrap;
 
 		/// <summary>
-		/// {0} takes the error text; the doubled braces keep the interpolated string from treating
-		/// it as a hole.
+		/// {0} takes the error text.
 		/// </summary>
 		private string _userMessageTemplate =
-			$"Fatal Application Error\r\n{{0}}\r\nDetailed error information was written to error log. Please contact the application vendor.";
+			"Fatal Application Error\r\n{0}\r\nDetailed error information was written to error log. Please contact the application vendor.";
 
 		private string _userMessageCaption = "Fatal Application Error";
 		private string _validationMessageCaption = "Validation Errors";

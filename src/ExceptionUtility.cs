@@ -162,8 +162,7 @@ namespace PRINODOR.ExceptionManagement {
 					// one with new (OdbcCommand.Connection).
 					PropertyInfo property = FindProperty(type, propertyName);
 					if (property == null) return null;
-					object propertyValue = property.GetValue(instance, null);
-					return propertyValue;
+					return property.GetValue(instance, null);
 				}
 			} catch  {return null;}
 		}

@@ -83,7 +83,6 @@ namespace PRINODOR.ExceptionManagement
 
 				if (ex is HttpUnhandledException)
 				{
-					ex = (HttpUnhandledException) ex;
 					ex = ex.InnerException;
 				}
 
@@ -191,8 +190,6 @@ namespace PRINODOR.ExceptionManagement
 
 			if (msg.StartsWith(STR_SOAP_EXC_PREFIX)) msg = msg.Substring(STR_SOAP_EXC_PREFIX.Length);
 
-			Exception newEx;
-
 			switch (wrapMode)
 			{
 				case SoapExceptionWrapMode.NoWrap:
@@ -202,19 +199,18 @@ namespace PRINODOR.ExceptionManagement
 
 				case SoapExceptionWrapMode.ApplicationException:
 
-					newEx = new ApplicationException(msg, exception);
-					return newEx;
+					return new ApplicationException(msg, exception);
 
 				case SoapExceptionWrapMode.RemoteServerException:
 
 					// The original SoapException is not attached as the inner exception here,
 					// unlike the ApplicationException mode.
-					RemoteServerException newEx1 = new RemoteServerException("Remote server returned error: " + msg);
+					RemoteServerException remoteException = new RemoteServerException("Remote server returned error: " + msg);
 
 					if (soapException.Actor != null && soapException.Actor.Length > 0)
-						newEx1.AdditionalInfo["Service"] = soapException.Actor;
+						remoteException.AdditionalInfo["Service"] = soapException.Actor;
 
-					return newEx1;
+					return remoteException;
 			}
 
 			return exception;

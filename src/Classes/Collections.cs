@@ -46,8 +46,7 @@ namespace PRINODOR.ExceptionManagement.Classes {
                 text.Append(name + "='" + this[name] + "'; ");
             }
 
-            string s = text.ToString();
-            return s;
+            return text.ToString();
         }
         public override string ToString() {return ToString(false);}
 

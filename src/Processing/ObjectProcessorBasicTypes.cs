@@ -444,8 +444,7 @@ namespace PRINODOR.ExceptionManagement.Processing
 				}	
 				// When the list is truncated, Count equals the cap plus one rather than the real
 				// size, because i is counted up to the item that stopped the loop.
-				int count = i + 1;
-				info.AddProperty("Count", count);
+				info.AddProperty("Count", i + 1);
 			}
 			catch (Exception exc)
 			{

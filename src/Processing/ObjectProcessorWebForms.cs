@@ -65,7 +65,7 @@ namespace PRINODOR.ExceptionManagement.Processing
 						// read from Items; an index kept from before a rebind may be past the rows.
 						if(grid.SelectedIndex >= 0 && grid.SelectedIndex < grid.Items.Count)
 						{
-							System.Web.UI.WebControls.DataGridItem gridItem = grid.Items[grid.SelectedIndex] as System.Web.UI.WebControls.DataGridItem;
+							System.Web.UI.WebControls.DataGridItem gridItem = grid.Items[grid.SelectedIndex];
 							gridInfo.AddProperty("SelectedItem", gridItem);
 						}
 						// DoneProcessing is set here so the grid is not processed again.
@@ -98,10 +98,9 @@ namespace PRINODOR.ExceptionManagement.Processing
 				if(pageClassName.EndsWith("_aspx"))
 					pageClassName = pageClassName.Substring(0, pageClassName.Length - "_aspx".Length);
 
-				BindingFlags flags = DefaultBindingFlags;
 				// Fields are read from the base type, the code-behind class, because the generated
 				// page type adds its own framework fields.
-				FieldInfo[] fields = page.GetType().BaseType.GetFields(flags);
+				FieldInfo[] fields = page.GetType().BaseType.GetFields(DefaultBindingFlags);
 				foreach(FieldInfo field in fields)
 				{
 					if(field.Name.StartsWith("__"))
@@ -162,7 +161,6 @@ namespace PRINODOR.ExceptionManagement.Processing
 
 			if(ctrl is Label && controlName != null)
 			{
-				Label ctrlLabel = ctrl as Label;
 				Type controlType = ctrl.GetType();
 				string lowerControlName = controlName.ToLower(CultureInfo.InvariantCulture);
 				string lowerTypeName = controlType.Name.ToLower(CultureInfo.InvariantCulture);

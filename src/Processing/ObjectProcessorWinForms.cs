@@ -92,8 +92,7 @@ namespace PRINODOR.ExceptionManagement.Processing
 					return;
 				string formName = form.Name;
 
-				BindingFlags flags = DefaultBindingFlags;
-				FieldInfo[] fields = form.GetType().GetFields(flags);
+				FieldInfo[] fields = form.GetType().GetFields(DefaultBindingFlags);
 				foreach(FieldInfo field in fields)
 				{
 					object value = field.GetValue(form);

@@ -75,7 +75,7 @@ namespace PRINODOR.ExceptionManagement.Processing
 		{
 			// Nothing is written unless trace listeners are configured, as described in the class
 			// remarks.
-			string exceptionString = (string)reports[ReportFormat];  
+			string exceptionString = reports[ReportFormat];  
 			string	crlf	= System.Environment.NewLine;
 
 			if (exceptionString == null || exceptionString.Length == 0)

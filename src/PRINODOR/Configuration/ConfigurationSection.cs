@@ -209,11 +209,9 @@ namespace PRINODOR.Configuration
 			}
 			catch(Exception e)
 			{
-				ConfigurationSection _this = this; 
-                Exception exc = e;
                 // Reports the failure with the XPath as context, then rethrows the original
                 // exception unchanged.
-                Ems.HandleException(_this, exc, Ems.AsParams(xpath));
+                Ems.HandleException(this, e, Ems.AsParams(xpath));
 				throw;
 			}
 		}
@@ -231,9 +229,7 @@ namespace PRINODOR.Configuration
 			}
 			catch(Exception e)
 			{
-				ConfigurationSection _this = this; 
-                Exception exc = e;
-                Ems.HandleException(_this, exc, Ems.AsParams(xpath));
+                Ems.HandleException(this, e, Ems.AsParams(xpath));
 				throw;
 			}
 		}
@@ -322,9 +318,7 @@ namespace PRINODOR.Configuration
 			}
 			catch(Exception e)
 			{
-				ConfigurationSection _this = this; 
-                Exception exc = e;
-                Ems.HandleException(_this, exc, Ems.AsParams(owner));
+                Ems.HandleException(this, e, Ems.AsParams(owner));
 				throw;
 			}
 		}
