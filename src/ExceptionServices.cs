@@ -544,7 +544,7 @@ namespace PRINODOR.ExceptionManagement
             {
               if (_persistentData != null) return _persistentData;
               if (this.Settings.WebPersistDataInSession)
-                _persistentData = WebHelper.GetCreateWebSessionData("EMS_DATA");
+                _persistentData = WebHelper.GetCreateWebSessionData(ExceptionHandlingSettings.WebSessionDataKey);
               if (_persistentData == null) 
                   _persistentData = new PersistentExceptionData();
               return _persistentData;     
@@ -867,7 +867,7 @@ namespace PRINODOR.ExceptionManagement
             if (DemoTimeExpired()) 
                 exceptionInfo.Reports["Text"] = "EMS: Demo time span expired. You have to restart the application.";
             if (Settings.ReportPublishers.Count == 0) //use eventLog default if nothing is set
-                Settings.ReportPublishers.Add(new ReportPublisherEventLog("EMS_APPLICATION_EXCEPTIONS"));
+                Settings.ReportPublishers.Add(new ReportPublisherEventLog(ExceptionHandlingSettings.EventSourceForApplicationExceptions));
             foreach (IReportPublisher publisher in Settings.ReportPublishers)
             {
                 String className = publisher.GetType().Name;

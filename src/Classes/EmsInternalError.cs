@@ -63,7 +63,7 @@ namespace PRINODOR.ExceptionManagement.Classes {
 			// Any failure of the event-log publisher is swallowed, so the error is still stored in
 			// _errors.
 			try {
-				ReportPublisherEventLog.PublishErrors("EMS_INTERNAL_EXCEPTIONS", errorText);
+				ReportPublisherEventLog.PublishErrors(ExceptionHandlingSettings.EventSourceForInternalErrors, errorText);
 			} catch {
 			}
 		}

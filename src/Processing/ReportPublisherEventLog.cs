@@ -10,7 +10,7 @@ namespace PRINODOR.ExceptionManagement.Processing
 	public class ReportPublisherEventLog : IReportPublisher
 	{
 		private				string			_reportFormat  	= "Text";
-		private				string			_eventSource	= "EMS_APPLICATION_EXCEPTIONS";
+		private				string			_eventSource	= ExceptionHandlingSettings.EventSourceForApplicationExceptions;
 
 		public ReportPublisherEventLog ()
 		{

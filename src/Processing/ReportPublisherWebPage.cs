@@ -43,7 +43,7 @@ namespace PRINODOR.ExceptionManagement.Processing
                     {
                     // The report page reads the reports from this session key, so the name must
                     // match on both sides.
-                    HttpContext.Current.Session["EMS_EXCEPTION_REPORTS"]
+                    HttpContext.Current.Session[ExceptionReportDictionary.WebSessionExceptionReportsDataKey]
                         = reports;
                     // Passing false keeps the current request running instead of ending it with a
                     // thread abort.
