@@ -400,7 +400,6 @@ namespace PRINODOR.ExceptionManagement
             }
             //At this point we have the template; format it
             if (args == null || args.Length == 0) return template;
-            string[] argsAsStrings = ExceptionUtility.ObjectArrayToStringArray(args);
             try
             {
                 template = String.Format(template, args);

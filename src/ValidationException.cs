@@ -32,7 +32,6 @@ namespace PRINODOR.ExceptionManagement
 		protected ValidationException(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context
 			) : base(info, context)
 		{
-			_published = false;
 			_controlId = (string) info.GetValue("_controlId", typeof(string));
 			_published = (bool) info.GetValue("_published", typeof(bool));
 		}

@@ -98,7 +98,7 @@ namespace PRINODOR.ExceptionManagement.Classes {
         public void Insert(int index, string message) {if (!Contains(message)) List.Insert(index, message);}
         public int IndexOf(string message) {return List.IndexOf(message);}
         public bool Contains(string message) {return List.Contains(message);}
-        public void CopyTo(string[] array, int arrayIndex) { ((ICollection)List).CopyTo(array, arrayIndex); }
+        public void CopyTo(string[] array, int arrayIndex) { List.CopyTo(array, arrayIndex); }
 
         public override string ToString() {
             return ToString(0);
@@ -181,7 +181,7 @@ namespace PRINODOR.ExceptionManagement.Classes {
         public void Insert(int index, Exception exception) {List.Insert(index, exception);}
         public int IndexOf(Exception exception) {return List.IndexOf(exception);}
         public bool Contains(Exception exception) {return List.Contains(exception);}
-        public void CopyTo(Exception[] exceptionArray, int arrayIndex) {((ICollection)List).CopyTo(exceptionArray, arrayIndex);}
+        public void CopyTo(Exception[] exceptionArray, int arrayIndex) {List.CopyTo(exceptionArray, arrayIndex);}
     }
 
 
@@ -246,8 +246,8 @@ namespace PRINODOR.ExceptionManagement.Classes {
         public void Insert(int index, Type type) {List.Insert(index, type);}
         public int IndexOf(Type type) {return List.IndexOf(type);}
         public bool Contains(Type type) {return List.Contains(type);}
-        public void CopyTo(Type[] typeArray, int arrayIndex) {((ICollection)List).CopyTo(typeArray, arrayIndex);}
-		public Type[] ToArray()                              {Type[] array = new Type[((ICollection)List).Count]; CopyTo(array, 0); return array;}
+        public void CopyTo(Type[] typeArray, int arrayIndex) {List.CopyTo(typeArray, arrayIndex);}
+		public Type[] ToArray()                              {Type[] array = new Type[List.Count]; CopyTo(array, 0); return array;}
     }
     
 

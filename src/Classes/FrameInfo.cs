@@ -269,7 +269,7 @@ namespace PRINODOR.ExceptionManagement.Classes
 
 		#region CopyTo
 
-		public void CopyTo(FrameInfo[] infoArray, int arrayIndex) { ((ICollection)List).CopyTo(infoArray, arrayIndex); }		
+		public void CopyTo(FrameInfo[] infoArray, int arrayIndex) { List.CopyTo(infoArray, arrayIndex); }		
 		#endregion
 	}
 

@@ -460,7 +460,7 @@ namespace PRINODOR.ExceptionManagement.Classes
 
         #region CopyTo
 
-        public void CopyTo(Log[] array, int arrayIndex) { ((ICollection)List).CopyTo(array, arrayIndex); }		
+        public void CopyTo(Log[] array, int arrayIndex) { List.CopyTo(array, arrayIndex); }		
         #endregion
 
         #region CopyFrom

@@ -471,7 +471,7 @@ namespace PRINODOR.ExceptionManagement.Classes
 
 		#region CopyTo
 
-		public void CopyTo(ObjectInfo[] infoArray, int arrayIndex) { ((ICollection)List).CopyTo(infoArray, arrayIndex); }		
+		public void CopyTo(ObjectInfo[] infoArray, int arrayIndex) { List.CopyTo(infoArray, arrayIndex); }		
 		#endregion
 
 		#region ObjectsAdded

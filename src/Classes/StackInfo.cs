@@ -193,7 +193,7 @@ namespace PRINODOR.ExceptionManagement.Classes
 			// remove everything from handle exception down.
 			for(int i=0; i<frames.Count-1; i++)
 			{
-				string frame = (string)frames[i];
+				string frame = frames[i];
 				if(IsEmsHandleExceptionFrame(frame))
 					handlingExceptionIndex = i;
 			}
