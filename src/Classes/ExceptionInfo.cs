@@ -4,7 +4,7 @@ using System.Threading;
 using System.Collections.Specialized;
 using System.Security.Principal;
 using System.Runtime.Serialization;
-using ExceptionManagementProcessing = PRINODOR.ExceptionManagement.Processing;
+using PRINODOR.ExceptionManagement.Processing;
 
 namespace PRINODOR.ExceptionManagement.Classes {
     //---------------------------------------------------------
@@ -90,7 +90,7 @@ namespace PRINODOR.ExceptionManagement.Classes {
         private CustomStringCollection              _comments = new CustomStringCollection(false);
         private FormattedMessageCollection          _warnings = new FormattedMessageCollection(false);
         private CustomStringCollection              _formattingErrors = new CustomStringCollection(false);
-        private ExceptionManagementProcessing.ExceptionReportDictionary  _reports;
+        private ExceptionReportDictionary           _reports;
         private ObjectInfoCollection                _allObjects;
         private string                              _remoteErrors = "";
         private bool                                _prepared = false;
@@ -110,7 +110,7 @@ namespace PRINODOR.ExceptionManagement.Classes {
                 // Attach comes first, so a failure there leaves Reports, Frames and
                 // ExceptionObjectInfo null.
                 EmsInnerException.Attach(exception, this);
-                _reports = new ExceptionManagementProcessing.ExceptionReportDictionary();
+                _reports = new ExceptionReportDictionary();
                 _reports["ExceptionMessage"] = exception.Message;
 
                 _frames = new FrameInfoCollection();
@@ -274,7 +274,7 @@ namespace PRINODOR.ExceptionManagement.Classes {
         public CustomStringCollection FormattingErrors {
             get {return _formattingErrors;}
         }
-        public ExceptionManagementProcessing.ExceptionReportDictionary Reports {
+        public ExceptionReportDictionary Reports {
             get {return _reports;}
         }
         public string RemoteErrors {
