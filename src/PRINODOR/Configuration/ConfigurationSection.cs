@@ -240,7 +240,6 @@ namespace PRINODOR.Configuration
 			Type objectType = configurableObject.GetType();
 			PropertyInfo pi;
 			object valueObject;
-			string attText;
             Type t;
 			// Every attribute whose name matches a property of the object is converted and
 			// assigned; attributes with no matching property are ignored.
