@@ -22,10 +22,13 @@ namespace PRINODOR.ExceptionManagement
     public class ExceptionServices
     {
         /// <summary>
-        /// The evaluation limit in minutes for publishing. The same constant also caps the number
-        /// of object-processing passes in CallObjectProcessors.
+        /// The evaluation limit in minutes for publishing.
         /// </summary>
         private const int MaxDemoMinutes = 20;
+        /// <summary>
+        /// Caps the number of object-processing passes in CallObjectProcessors.
+        /// </summary>
+        private const int MaxProcessingPasses = 20;
         private Thread _creatorThread;
         private ExceptionHandlingSettings _settings;
         private ExceptionEvents _events;
@@ -656,7 +659,7 @@ namespace PRINODOR.ExceptionManagement
         /// <summary>
         /// Walks the object graph in passes. Each pass inspects only objects found in the previous
         /// pass and then collects the newly reachable ones. The walk ends when nothing new turns up
-        /// or after about MaxDemoMinutes passes, which cuts off deep or cyclic graphs; after the
+        /// or after about MaxProcessingPasses passes, which cuts off deep or cyclic graphs; after the
         /// twentieth pass a comment records the cutoff. Finalize, self-finalize and dispose then
         /// run once over all objects.
         /// </summary>
@@ -670,7 +673,7 @@ namespace PRINODOR.ExceptionManagement
                 exceptionInfo.RegisterObjects(exceptionInfo.Globals);
                 ObjectInfoCollection lastObjectList = new ObjectInfoCollection(exceptionInfo.AllObjects);
                 // The loop test allows one more pass after the pass that adds the cutoff comment.
-                while (iteration <= MaxDemoMinutes && lastObjectList.Count > 0)
+                while (iteration <= MaxProcessingPasses && lastObjectList.Count > 0)
                 {
                     ProcessAutoProcessedObjects(lastObjectList, 0);
                     this.Events.OnProcessingObjects(this, exceptionInfo.Exception, lastObjectList);
@@ -678,7 +681,7 @@ namespace PRINODOR.ExceptionManagement
                     CallObjectProcessorsMethod(ProcessorMethod.InspectObjects, exceptionInfo, lastObjectList);
                     lastObjectList = GetNewObjects(lastObjectList, exceptionInfo);
                     iteration++;
-                    if (iteration == MaxDemoMinutes)
+                    if (iteration == MaxProcessingPasses)
                         exceptionInfo.Comments.Add("EMS warning: maximum number of iterations reached when processing objects.");
                 }
                 CallObjectProcessorsMethod(ProcessorMethod.FinalizeObjects, exceptionInfo, exceptionInfo.AllObjects);
