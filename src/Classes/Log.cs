@@ -344,7 +344,6 @@ namespace PRINODOR.ExceptionManagement.Classes
         public override string ToString() { return ToString(2); }
         public string ToString(int indent)
 		{
-			string prefix = new string(' ', indent);
 			System.Text.StringBuilder builder = new System.Text.StringBuilder();
 			ICollection lines = GetLines(indent, true);
 			foreach(string line in lines) 
@@ -477,7 +476,6 @@ namespace PRINODOR.ExceptionManagement.Classes
         public override string ToString() { return ToString(2); }
         public string ToString(int indent)
         {
-            string prefix = new string(' ', indent);
             System.Text.StringBuilder builder = new System.Text.StringBuilder();
             StringCollection lines = GetLines(indent, true, false);
             foreach (string line in lines)

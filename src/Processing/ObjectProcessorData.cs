@@ -163,7 +163,7 @@ namespace PRINODOR.ExceptionManagement.Processing
 					{
 						// DataView implements IList, so IndexOf gives the row's zero-based
 						// position in the view, or -1 if it is not found.
-						IList rows = view as IList;
+						IList rows = view;
 						info.AddProperty("RowNumber", rows.IndexOf(drview));
 					}
 				}

@@ -90,7 +90,6 @@ namespace PRINODOR.ExceptionManagement.Processing
 				System.Windows.Forms.Form form = formInfo.Value as System.Windows.Forms.Form;
 				if(form == null)
 					return;
-				string formName = form.Name;
 
 				FieldInfo[] fields = form.GetType().GetFields(DefaultBindingFlags);
 				foreach(FieldInfo field in fields)
